@@ -7,7 +7,7 @@ namespace Njord
 
     /// <summary>
     /// Static hub holding one shared rune texture, material and particle template, plus per-ship
-    /// emitters keyed by the ship object. Trails and bursts are forwarded to NjordRuneSpriteTrail.
+    /// emitters keyed by the ship object. Trails and bursts are forwarded to NjordRunePiggyback.
     /// </summary>
     public static class NjordRuneVFX
     {
@@ -362,12 +362,12 @@ namespace Njord
         /// </summary>
         public static void StartTrailForShip(object ship, Transform stern, Color color, float rateMultiplier = 1f)
         {
-            try { NjordRuneSpriteTrail.StartTrailForShip(ship, stern, color, rateMultiplier); } catch { }
+            try { NjordRunePiggyback.StartTrailForShip(ship, stern, color, rateMultiplier); } catch { }
         }
 
         public static void StopTrailForShip(object ship)
         {
-            try { NjordRuneSpriteTrail.StopTrailForShip(ship); } catch { }
+            try { NjordRunePiggyback.StopTrailForShip(ship); } catch { }
         }
 
         /// <summary>
@@ -378,7 +378,7 @@ namespace Njord
         {
             var cfg = NjordRuntimeConfig.Instance;
             if (!cfg.VFX_Enable) return;
-            try { NjordRuneSpriteTrail.SpawnBurst(pos, color, count); } catch { }
+            try { NjordRunePiggyback.SpawnBurst(pos, color, count); } catch { }
         }
 
         /// <summary>
@@ -389,7 +389,7 @@ namespace Njord
         {
             if (ship == null)
                 return;
-            try { NjordRuneSpriteTrail.RemoveEmitterForShip(ship); } catch { }
+            try { NjordRunePiggyback.RemoveEmitterForShip(ship); } catch { }
 
             if (_emitters.TryGetValue(ship, out var ps) && ps != null)
             {

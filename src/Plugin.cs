@@ -35,6 +35,15 @@ namespace Njord
         // User toggle, persisted
         public static ConfigEntry<bool> HudEnabledByUser;
 
+        // Saved positions of the Shipwright and Knarr shop windows; a value below 0 centres the window.
+        public static ConfigEntry<float> ShipwrightWindowX;
+        public static ConfigEntry<float> ShipwrightWindowY;
+        public static ConfigEntry<float> KnarrShopWindowX;
+        public static ConfigEntry<float> KnarrShopWindowY;
+
+        // The key that marks a tame to go aboard or ashore with the player.
+        public static ConfigEntry<KeyboardShortcut> TameBoardKey;
+
         /// <summary>
         /// Set once, on the first Update after ZNet.instance exists, and never cleared, so the HUD
         /// is built only once per game session and is not rebuilt for a later world.
@@ -93,6 +102,11 @@ namespace Njord
             HudPositionY = Config.Bind("HUD", "HudPositionY", 200f, "Njord HUD Y position.");
             // User enabled toggle (defaults true)
             HudEnabledByUser = Config.Bind("HUD", "HudEnabled", true, "If false, Njord HUD is hidden (F7 toggles).");
+            ShipwrightWindowX = Config.Bind("HUD", "ShipwrightWindowX", -1f, "Shipwright window X position (below 0 centres it).");
+            ShipwrightWindowY = Config.Bind("HUD", "ShipwrightWindowY", -1f, "Shipwright window Y position (below 0 centres it).");
+            KnarrShopWindowX = Config.Bind("HUD", "KnarrShopWindowX", -1f, "Knarr shop window X position (below 0 centres it).");
+            KnarrShopWindowY = Config.Bind("HUD", "KnarrShopWindowY", -1f, "Knarr shop window Y position (below 0 centres it).");
+            TameBoardKey = Config.Bind("HUD", "TameBoardKey", new KeyboardShortcut(KeyCode.U), "Marks the tame you look at to go aboard or ashore with you; press it again to clear the mark.");
             Harmony = new Harmony("weldevex.njord");
             NjordPatchCaller.ApplyPatches();
             NjordHudManager.Initialize();
@@ -145,9 +159,7 @@ namespace Njord
             {
                 try
                 {
-                    NjordRuneSpriteTrail.DumpEmitters();
-                    // Also dump the piggyback spawner's particle cache.
-                    try { NjordRunePiggyback.DumpEmitters(); } catch { }
+                    NjordRunePiggyback.DumpEmitters();
                     Say("Njord: dumped VFX emitter state to the log.");
                     try { MessageHud.instance?.ShowMessage(MessageHud.MessageType.TopLeft, "Njord: VFX dump written to log.", 0, null, false, true); } catch { }
                 }

@@ -112,6 +112,17 @@ namespace Njord.Core
         public static SyncedConfigEntry<float> Trade_CapMultiplier = null!;
         public static SyncedConfigEntry<float> Trade_SellRadius = null!;
 
+        public static SyncedConfigEntry<bool> Capsize_AutoRight = null!;
+        public static SyncedConfigEntry<float> Capsize_PanicSeconds = null!;
+
+        public static SyncedConfigEntry<bool> BoatRepair_Enable = null!;
+        public static SyncedConfigEntry<float> BoatRepair_Interval = null!;
+        public static SyncedConfigEntry<float> BoatRepair_PlayerRadius = null!;
+
+        public static SyncedConfigEntry<bool> Tames_Enable = null!;
+        public static SyncedConfigEntry<bool> Tames_DeckKeeping = null!;
+        public static SyncedConfigEntry<float> Tames_TransferRange = null!;
+
         public static SyncedConfigEntry<bool> Debug_Enable = null!;
         public static SyncedConfigEntry<bool> Debug_PhysicsWind = null!;
         public static SyncedConfigEntry<bool> Debug_AuthControl = null!;
@@ -420,6 +431,30 @@ namespace Njord.Core
             Trade_SellRadius = config("14 - Knarr", "Trade_SellRadius", 40f, new ConfigDescription(
                 "How close (m) the Knarr must be moored to a trader to sell him her cargo. [Range: 5f - 200f].",
                 new AcceptableValueRange<float>(5f, 200f)), true);
+
+            // --- 15 - Capsize ---
+            Capsize_AutoRight = config("15 - Capsize", "Capsize_AutoRight", true, "The server watches the hulls near the players and rights one that has lain on her side for Capsize_PanicSeconds.", true);
+            // NjordCapsize holds the value between 1 s and 30 s when it reads it.
+            Capsize_PanicSeconds = config("15 - Capsize", "Capsize_PanicSeconds", 3.5f, new ConfigDescription(
+                $"Seconds a hull must stay capsized before she is righted. [Range: 1f - 30f].{warning}",
+                new AcceptableValueRange<float>(1f, 30f)), true);
+
+            // --- 16 - Boat Repair ---
+            BoatRepair_Enable = config("16 - Boat Repair", "BoatRepair_Enable", true, "The server tops damaged hulls back up to full health: those near a player on every pass, and every hull in the world in a slow sweep.", true);
+            BoatRepair_Interval = config("16 - Boat Repair", "BoatRepair_Interval", 60f, new ConfigDescription(
+                $"Seconds between repair passes. [Range: 5f - 600f].{warning}",
+                new AcceptableValueRange<float>(5f, 600f)), true);
+            BoatRepair_PlayerRadius = config("16 - Boat Repair", "BoatRepair_PlayerRadius", 128f, new ConfigDescription(
+                $"Hulls within this many metres of a player are repaired on every pass. [Range: 16f - 512f].{warning}",
+                new AcceptableValueRange<float>(16f, 512f)), true);
+
+            // --- 17 - Tames ---
+            Tames_Enable = config("17 - Tames", "Tames_Enable", true, "Mark tamed creatures with the TameBoardKey (HUD section): they are brought onto your ship's deck once you stand aboard, and ashore beside you once you step off.", true);
+            Tames_DeckKeeping = config("17 - Tames", "Tames_DeckKeeping", true, "Tamed creatures on a ship's deck hold still while following nobody, do not walk off the deck and do not jump. Needs Tames_Enable.", true);
+            // Used by the client to refuse marking and by the server to refuse a move.
+            Tames_TransferRange = config("17 - Tames", "Tames_TransferRange", 24f, new ConfigDescription(
+                "How far (m) a tame may be from you to be marked or moved. [Range: 2f - 100f].",
+                new AcceptableValueRange<float>(2f, 100f)), true);
         }
     }
 }

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using Njord.Config;
 using System;
 using System.Collections.Generic;
 using System.Linq;

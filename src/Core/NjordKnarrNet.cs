@@ -240,7 +240,7 @@ namespace Njord.Core
             long n = BitConverter.ToInt64(b, 0);
             return n != 0 ? n : 1;
         }
-        private static readonly Random Rng = new Random();
+        private static readonly System.Random Rng = new System.Random();
 
         // Debug.
         public static (long Nonce, NjordKnarrShop.Answer Answer) LastAnswer;

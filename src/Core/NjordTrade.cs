@@ -69,6 +69,13 @@ public static class NjordTrade
         get { return NjordConfig.Trade_SellRadius == null ? 40f : NjordConfig.Trade_SellRadius.Value; }
     }
 
+    /// <summary>The localization tokens of the trade goods and their English text.</summary>
+    public static IEnumerable<KeyValuePair<string, string>> Words()
+    {
+        yield return new KeyValuePair<string, string>(GoodsToken, "Trade goods");
+        yield return new KeyValuePair<string, string>(GoodsDescriptionToken, "A crate of the Harbourmaster's wares. Too heavy and too precious for a portal: carry it in a Knarr's hold to a far trader, who pays more the further it has come.");
+    }
+
     public static bool IsGoods(ItemDrop.ItemData? item)
     {
         // Goods are recognised only by their drop prefab's name, so Build and NewCrate must both

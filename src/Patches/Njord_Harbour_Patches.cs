@@ -166,7 +166,7 @@ namespace Njord.Patches
     {
         [HarmonyPostfix]
         public static void Postfix(Localization __instance, string language)
-            => NjordKnarr.AddWords(__instance, language);
+            => NjordKnarr.AddWords(__instance);
     }
 
     // =====================================================================
