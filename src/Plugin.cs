@@ -146,6 +146,9 @@ namespace Njord
             // GUI event.
             NjordShipwrightPanel.Tick();
             NjordKnarrShopPanel.Tick();
+            NjordCapsize.Tick(Time.deltaTime);
+            NjordBoatUpkeep.Tick(Time.deltaTime);
+            NjordTames.Tick(Time.deltaTime);
         }
         private void OnGUI()
         {

@@ -99,6 +99,8 @@ namespace Njord.Core
             // Forget the role verdict of a previous session before the RPCs come up.
             NjordRole.Forget();
             NjordFirstBoat.RegisterRpc();
+            NjordCapsize.RegisterRpc();
+            NjordTames.RegisterRpc();
             RegisterRpc();
 
             // A machine with the spawn loaded can measure the ground, so it may site

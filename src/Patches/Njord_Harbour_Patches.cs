@@ -25,7 +25,7 @@ namespace Njord.Patches
         [HarmonyPrefix]
         public static void Prefix()
         {
-            // Order is UI first, then the knarr, harbour, capsize and tame subsystems, and last
+            // Order is UI first, then the knarr, harbour, capsize, upkeep and tame subsystems, and last
             // the cached harbour siter and role; as a prefix this all runs before ZNet's own
             // OnDestroy body.
             NjordShipwrightPanel.Close();
@@ -33,6 +33,7 @@ namespace Njord.Patches
             NjordFirstBoat.Shutdown();
             NjordHarbour.Shutdown();
             NjordCapsize.Shutdown();
+            NjordBoatUpkeep.Reset();
             NjordTames.Shutdown();
             NjordHarbourSiter.Forget();
             NjordRole.Forget();

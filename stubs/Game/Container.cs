@@ -21,7 +21,6 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
 
     public Inventory GetInventory() => m_inventory;
     public bool IsInUse() => m_openedBy != null;
-    public Player StubOpenedBy() => m_openedBy;
 
     // Nobody is kept out of a plain container.
     public bool CheckAccess(long playerID) => true;

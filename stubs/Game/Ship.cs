@@ -1,10 +1,11 @@
 // Stand-in for the game's Ship (not the real game code). Every physics step (FixedUpdate -> CustomFixedUpdate) the
-// owner's hull floats at her float line over the water level (buoyancy with damping, resting on the ground when
-// beached), rights herself from a moderate roll (a hull rolled past her beam ends floats keel up), feels a water
-// drag that is light ahead and heavy abeam, turns with her rudder while she has way on, and is pushed by the
-// vanilla sail (m_sailForceFactor x sail setting x wind factor) or oars (m_backwardForce for Slow/Back); her
-// Rigidbody is then moved by the engine's integration. After each step StubActors calls her trigger methods as
-// characters enter and leave her trigger boxes (every trigger BoxCollider under her but the float collider).
+// owner's hull floats at her float line over the water level (buoyancy with damping; ashore the engine keeps her
+// hull above the ground), rights herself from a moderate roll (rolled past her beam ends she floats keel up),
+// feels a water drag that is light ahead and heavy abeam, turns with her rudder while she has way on, and is
+// pushed by the vanilla sail (m_sailForceFactor x sail setting x wind factor) or oars (m_backwardForce for
+// Slow/Back); the engine's integration then moves her Rigidbody. After each step StubActors calls her trigger
+// methods as characters enter and leave her trigger boxes (every trigger BoxCollider under her but the float
+// collider).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -148,21 +149,6 @@ public partial class Ship : MonoBehaviour
             w += t.right * (m_sailForce.magnitude * m_sailForceOffset * 0.02f * dt);
         }
         else m_sailForce = Vector3.zero;
-
-        // Beached: she rests on the ground under her keel and drags on it.
-        if (StubEngine.TerrainHeight != null)
-        {
-            float ground = StubEngine.TerrainHeight(pos.x, pos.z);
-            float keel = pos.y - m_waterLevelOffset - m_draft;
-            if (keel < ground)
-            {
-                pos.y += ground - keel;
-                m_body.position = pos;
-                v.y = Mathf.Max(v.y, 0f);
-                float grip = Mathf.Max(0f, 1f - 4f * dt);
-                v.x *= grip; v.z *= grip;
-            }
-        }
 
         // Righting toward upright, or keel up once past her beam ends; the rudder turns her when she has way on.
         Vector3 up = t.up;

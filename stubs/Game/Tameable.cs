@@ -19,11 +19,6 @@ public partial class Tameable : MonoBehaviour, Hoverable, Interactable
     public bool IsTamed() => m_character != null && m_character.IsTamed();
     public bool HaveRider() => false;
 
-    public void Tame()
-    {
-        if (m_character != null && m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_character.SetTamed(true);
-    }
-
     public string GetHoverText()
     {
         if (m_character == null) return "";

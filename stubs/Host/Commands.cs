@@ -233,7 +233,7 @@ namespace NjordHost
             player.StopDoodadControl();
             Inventory pack = player.GetInventory();
             s_packs[player.GetPlayerID()] = pack.GetAllItems().ToList();
-            pack.RemoveAll();
+            foreach (ItemDrop.ItemData item in s_packs[player.GetPlayerID()]) pack.RemoveItem(item);
             if (s_packs.TryGetValue(id, out var items))
                 foreach (ItemDrop.ItemData item in items) pack.AddItem(item, item.m_gridPos);
             player.SetPlayerID(id, name);

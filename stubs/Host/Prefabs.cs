@@ -32,7 +32,7 @@ namespace NjordHost
             })
                 Item(name, word, weight, stack, ItemDrop.ItemData.ItemType.Material);
 
-            var hammer = Item("Hammer", "$item_hammer", 2f, 1, ItemDrop.ItemData.ItemType.Tool);
+            var hammer = Item("Hammer", "$item_hammer", 2f, 1, ItemDrop.ItemData.ItemType.None);
             var table = ScriptableObject.CreateInstance<PieceTable>();
             table.name = "_HammerPieceTable";
             hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;

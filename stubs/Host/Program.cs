@@ -11,6 +11,11 @@ namespace NjordHost
         {
             string runFolder = Environment.GetEnvironmentVariable("NJORD_RUN");
             if (string.IsNullOrEmpty(runFolder)) runFolder = Path.Combine(Directory.GetCurrentDirectory(), "run");
+            if (args.Length > 0 && !File.Exists(args[0]))
+            {
+                System.Console.Error.WriteLine("No such input file: " + args[0]);
+                return 1;
+            }
             TextReader input = args.Length > 0 ? new StreamReader(args[0]) : System.Console.In;
 
             World.Boot(runFolder);
