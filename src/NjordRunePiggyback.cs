@@ -211,6 +211,8 @@ namespace Njord
                 // A ship is registered only if Initialize did not throw. On failure, the new
                 // object is destroyed and the ship stays unregistered.
                 _emitters[ship] = emitter;
+                // The ship drops this entry herself when she is destroyed.
+                if (ship is Component shipPart) shipPart.gameObject.AddComponent<Patches.NjordShipEmitterCleanup>().Ship = ship;
                 if (IsDebugEnabled())
                 {
                     try { NjordDebug.Info($"[VFX-Piggyback] Created emitter for ship {ship} (stern={stern?.name})"); } catch { }
@@ -536,32 +538,16 @@ namespace Njord
                         spawnPoint.y = hit.point.y + 0.02f;
                     }
                 }
-                // compute forward projection distance since last spawn
-                Vector3 delta = spawnPoint - _lastSpawnPos;
-                float forwardDist = Vector3.Dot(delta, _stern.forward);
-                // Spawns are placed in fixed spacing steps along the stern's forward axis rather
-                // than at the current point, which keeps the gap even when a frame covers a long
-                // distance. For example, forwardDist = 1.5 with spacing 0.6 gives two steps and
-                // leaves 0.3 for the next frame.
-                while (forwardDist >= _spacing)
+                // One rune at the stern's point on the water each time it is the spacing away from
+                // the last spawn: TrySpawnAt measures that distance and stores the point, and the far
+                // start that Initialize sets lets the first one through at once.
+                if (sternSpeed >= _minSpeed)
                 {
-                    // advance by one spacing step beyond previous
-                    _lastSpawnPos = _lastSpawnPos + _stern.forward * _spacing;
-                    Vector3 spawnPos = _lastSpawnPos;
-                    spawnPos.y = spawnPoint.y;
-                    if (sternSpeed >= _minSpeed)
-                    {
-                        // TrySpawnAt checks the straight-line distance from the point it was
-                        // given. Here that point was just assigned to _lastSpawnPos, so it sits at
-                        // distance 0 from itself.
-                        TrySpawnAt(spawnPos);
-                    }
-                    else
-                    {
-                        if (Time.time - _lastLogTime > 1.0f) { if (IsDebugEnabled()) { try { Plugin.Log.LogInfo($"[VFX-Piggyback] Skipping trail spawn: speed {sternSpeed} < min {_minSpeed}"); } catch { } } _lastLogTime = Time.time; }
-                    }
-                    delta = spawnPoint - _lastSpawnPos;
-                    forwardDist = Vector3.Dot(delta, _stern.forward);
+                    TrySpawnAt(spawnPoint);
+                }
+                else
+                {
+                    if (Time.time - _lastLogTime > 1.0f) { if (IsDebugEnabled()) { try { Plugin.Log.LogInfo($"[VFX-Piggyback] Skipping trail spawn: speed {sternSpeed} < min {_minSpeed}"); } catch { } } _lastLogTime = Time.time; }
                 }
             }
 

@@ -153,6 +153,7 @@ namespace Njord
         private void OnGUI()
         {
             NjordHudManager.OnGUI();
+            NjordReleaseIndicator.Draw();
             NjordShipwrightPanel.OnGUI();
             NjordKnarrShopPanel.OnGUI();
         }
@@ -177,7 +178,7 @@ namespace Njord
             {
                 try
                 {
-                    if (args.Length < 1)
+                    if (args.Length < 2)
                     {
                         Say("Usage: njord.vfx.orientation <flat|flatinv|upright|camera>");
                         return;
@@ -185,7 +186,7 @@ namespace Njord
                     // ToLowerInvariant keeps the match independent of the player's locale. The
                     // names passed on must match OrientationMode members exactly, because the
                     // setter uses a case-sensitive Enum.Parse.
-                    var choice = args[0].ToLowerInvariant();
+                    var choice = args[1].ToLowerInvariant();
                     switch (choice)
                     {
                         case "flat":

@@ -198,7 +198,9 @@ namespace Njord.Patches
                 }
             }
             
-            Njord_ShipControlTracker.UpdateController(controllerID, fixedDeltaTime);
+            // An idle ship must not reset the gate of the ship the local player steers.
+            if (controllerID != 0L || localPID == 0L || Njord_ShipControlTracker.CurrentController != localPID)
+                Njord_ShipControlTracker.UpdateController(controllerID, fixedDeltaTime);
 
             bool iAmServer = ZNet.instance != null && ZNet.instance.IsServer();
 
@@ -616,7 +618,7 @@ namespace Njord.Patches
                 float vanillaForce = Safe(baseline);
 
                 Njord.Core.Njord_Telemetry.UpdateBasic(
-                    controllingShip, liquidLevel, liquidDepth, isSunk,
+                    controllingShip, liquidLevel, liquidDepth, !isSunk,
                     Njord_ShipControlTracker.ReadyTimer,
                     Njord_ShipControlTracker.SteeringGateReady);
 

@@ -39,7 +39,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
             return true;
         }
         m_openedBy = player;
-        if (player == Player.m_localPlayer && InventoryGui.instance != null) InventoryGui.instance.m_open = true;
+        if (player == Player.m_localPlayer && InventoryGui.instance != null) InventoryGui.instance.Show(this);
         Debug.Log($"[Container] {player.GetPlayerName()} opened {Localization.instance.Localize(m_name)} ({m_inventory.GetWidth()}x{m_inventory.GetHeight()}).");
         return true;
     }
@@ -50,7 +50,7 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
         if (m_openedBy.IsDead() || Vector3.Distance(m_openedBy.transform.position, transform.position) > m_openRange
             || (m_openedBy == Player.m_localPlayer && Input.GetKeyDown(KeyCode.Escape)))
         {
-            if (m_openedBy == Player.m_localPlayer && InventoryGui.instance != null) InventoryGui.instance.m_open = false;
+            if (m_openedBy == Player.m_localPlayer && InventoryGui.instance != null) InventoryGui.instance.Hide();
             m_openedBy = null;
         }
     }

@@ -55,6 +55,14 @@ public partial class ZRoutedRpc
         if (targetPeerID == m_id || targetPeerID == Everybody) HandleRoutedRPC(data);
     }
 
+    // ---- stand-in only: a call to this machine arriving from another peer of the session (ZNet.StandInConnect) ----
+    public void StandInReceive(long senderPeerID, string methodName, params object[] parameters) =>
+        HandleRoutedRPC(new RoutedRPCData
+        {
+            m_msgID = m_rpcMsgID++, m_senderPeerID = senderPeerID, m_targetPeerID = m_id, m_targetZDO = ZDOID.None,
+            m_methodHash = methodName.GetStableHashCode(), m_parameters = Pack(parameters, out object[] byRef), m_byRef = byRef,
+        });
+
     long GetServerPeerID()
     {
         if (m_server) return m_id;

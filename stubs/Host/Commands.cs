@@ -12,7 +12,7 @@ namespace NjordHost
     {
         const string Usage =
             "/wait <seconds> | /key <KeyCode> | /goto <x> <y> <z> | /give <item> <n> | /spawn <prefab> [tamed] | /look <name> | " +
-            "/hover | /use [alt] | /sail <stop|slow|half|full|back> | /screen | /click <button text> | /type [#N] <text> | " +
+            "/hover | /use [alt] | /sail <stop|slow|half|full|back> | /steer <-1..1> | /screen | /click [#N] <button text> | /type [#N] <text> | " +
             "/find <name> | /player <id> <name> | /roll <degrees> | /damage <amount> | /quit";
 
         // Each person's pack while someone else is the local player (/player).
@@ -27,7 +27,7 @@ namespace NjordHost
             string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
             string[] args = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             Player player = World.Player;
-            if (player == null && verb != "/wait" && verb != "/screen" && verb != "/click" && verb != "/key" && verb != "/find")
+            if (player == null && verb != "/wait" && verb != "/screen" && verb != "/click" && verb != "/type" && verb != "/key" && verb != "/find")
             {
                 Say("There is no local player.");
                 return;
@@ -70,13 +70,23 @@ namespace NjordHost
                     { Say("Usage: /sail <stop|slow|half|full|back>"); return; }
                     if (!StubActors.Sail(player, speed)) Say("You are not steering a ship.");
                     return;
+                case "/steer":
+                    if (args.Length != 1 || !TryFloat(args[0], out float rudder)) { Say("Usage: /steer <rudder -1 port .. 1 starboard>"); return; }
+                    if (player.GetControlledShip() == null) { Say("You are not steering a ship."); return; }
+                    StubActors.Steer(player, rudder);
+                    return;
                 case "/screen":
                     string screen = StubEngine.DescribeScreen();
                     Say(screen.Length > 0 ? screen : "(nothing is drawn)");
                     return;
                 case "/click":
-                    if (rest.Length == 0) { Say("Usage: /click <button text>"); return; }
-                    StubEngine.Click(rest);
+                    // #N: the N-th matching button (from 1), as when two buttons read alike.
+                    int nth = 1;
+                    if (rest.StartsWith("#") && (rest.IndexOf(' ') < 0 || !int.TryParse(rest.Substring(1, rest.IndexOf(' ') - 1), out nth) || nth < 1))
+                    { Say("Usage: /click [#N] <button text>"); return; }
+                    if (rest.StartsWith("#")) rest = rest.Substring(rest.IndexOf(' ') + 1).Trim();
+                    if (rest.Length == 0) { Say("Usage: /click [#N] <button text>"); return; }
+                    StubEngine.Click(rest, nth);
                     return;
                 case "/type":
                     Type(rest);
@@ -214,17 +224,39 @@ namespace NjordHost
         {
             if (part.Length == 0) { Say("Usage: /find <name>"); return; }
             var found = Live(part).ToList();
-            if (found.Count == 0) { Say($"No live object is named like {part}."); return; }
+            if (found.Count == 0 && HammerPieces(part) == 0) { Say($"No live object is named like {part}."); return; }
             foreach (GameObject go in found.Take(50))
             {
                 string line = $"{Path(go.transform)} at {V(go.transform.position)}";
                 var wear = go.GetComponent<WearNTear>();
                 if (wear != null) line += $" health {wear.GetHealth():0.#}/{wear.m_health:0.#}";
+                var body = go.GetComponent<Rigidbody>();
+                if (body != null && go.GetComponent<Ship>() != null) line += $" mass {body.mass:0.#}";
                 var view = go.GetComponent<ZNetView>();
                 if (view != null && view.IsValid()) line += $" rotation {V(go.transform.eulerAngles)} owner {view.GetZDO().GetOwner()}";
                 Say(line);
             }
             if (found.Count > 50) Say($"... and {found.Count - 50} more.");
+        }
+
+        // The Hammer's pieces named like it (when no live object is), as its build menu lists them: place, name, word, cost.
+        static int HammerPieces(string part)
+        {
+            GameObject hammer = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab("Hammer") : null;
+            PieceTable table = hammer != null ? hammer.GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces : null;
+            if (table == null) return 0;
+            int listed = 0;
+            for (int i = 0; i < table.m_pieces.Count; i++)
+            {
+                Piece piece = table.m_pieces[i] != null ? table.m_pieces[i].GetComponent<Piece>() : null;
+                if (piece == null) continue;
+                string word = Localization.instance.Localize(piece.m_name);
+                if (piece.name.IndexOf(part, StringComparison.OrdinalIgnoreCase) < 0 && word.IndexOf(part, StringComparison.OrdinalIgnoreCase) < 0) continue;
+                string cost = string.Join(", ", piece.m_resources.Where(r => r.m_resItem != null).Select(r => $"{r.m_resItem.name} {r.m_amount}"));
+                Say($"Hammer piece {i + 1} of {table.m_pieces.Count}: {piece.name} \"{word}\" after {(i > 0 && table.m_pieces[i - 1] != null ? table.m_pieces[i - 1].name : "nothing")}, cost {(cost.Length > 0 ? cost : "nothing")}");
+                listed++;
+            }
+            return listed;
         }
 
         // The local player becomes another person in the same world: another id and name, and that person's pack.

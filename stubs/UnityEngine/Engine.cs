@@ -60,7 +60,7 @@ namespace UnityEngine
             Time.s_Time += dt;
             Time.s_UnscaledTime += dt;
             Input.BeginFrame();
-            s_ActiveClick = s_PendingClick; s_PendingClick = null;
+            s_ActiveClick = s_PendingClick; s_PendingClick = null; s_ActiveSkip = s_PendingSkip; s_PendingSkip = 0;
             s_ActiveTypes = s_PendingTypes; s_PendingTypes = new Dictionary<int, string>();
 
             RunStarts();
@@ -96,11 +96,13 @@ namespace UnityEngine
         // ---- input and GUI driving ----
         public static void PressKey(KeyCode key) => Input.Press(key);
         public static void HoldKey(KeyCode key, bool down) => Input.Hold(key, down);
-        public static void Click(string text) { s_PendingClick = text; }
+        /// <summary>The nth (from 1) enabled button drawn next frame whose text contains <paramref name="text"/> returns true once.</summary>
+        public static void Click(string text, int nth = 1) { s_PendingClick = text; s_PendingSkip = Math.Max(0, nth - 1); }
         public static void TypeField(int index, string text) { s_PendingTypes[index] = text; }
         public static string DescribeScreen() => string.Join("\n", Screen.Select(i => i.ToString()));
 
         static string s_PendingClick, s_ActiveClick;
+        static int s_PendingSkip, s_ActiveSkip;
         static Dictionary<int, string> s_PendingTypes = new Dictionary<int, string>(), s_ActiveTypes = new Dictionary<int, string>();
         static int s_FieldIndex;
         internal static int s_GuiDepth;
@@ -111,6 +113,7 @@ namespace UnityEngine
         internal static bool TakeClick(string text)
         {
             if (s_ActiveClick == null || text == null || !text.Contains(s_ActiveClick)) return false;
+            if (s_ActiveSkip-- > 0) return false;
             s_ActiveClick = null;
             return true;
         }
