@@ -131,7 +131,7 @@ namespace Njord.Tests
                 {
                     Ship ship = ShipNameTests.SpawnKarve(-640f);
                     ShipNameTests.StandAtHelm(ship);
-                    TestWorld.Run("/use", "/key Space", "/look rudder", "/use alt", "/type Ormen", "/look Karve", "/damage 100000");
+                    TestWorld.Run("/use", "/key Space", "/wait 0.5", "/look rudder", "/use alt", "/type Ormen", "/look Karve", "/damage 100000");
                     Assert.True(ship == null);
 
                     JsonElement wrecks = Await("altetec_wrecks.json", d => Entry(d, "wrecks", "7302")?.GetProperty("boats_wrecked").GetInt32() == 1);
