@@ -51,6 +51,8 @@ namespace Njord.Tests
             Ship ship = Karve(-370f);
             float interval = NjordConfig.BoatRepair_Interval.Value;
             NjordConfig.BoatRepair_Interval.Value = 5f;
+            // A pass or a world sweep already under way would mend her before the first look.
+            NjordBoatUpkeep.Reset();
             try
             {
                 TestWorld.Run("/damage 200");
