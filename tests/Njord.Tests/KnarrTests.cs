@@ -144,21 +144,25 @@ namespace Njord.Tests
             try
             {
                 chest.GetInventory().AddItem(Item("Resin"), 20);
+                chest.GetInventory().AddItem(Item("Wood"), 20);
                 AtHold(ship, "/use alt");
                 Assert.True(NjordKnarrShopPanel.IsOpen);
-                TestWorld.Run("/type #1 7", "/click shut", "/click Save", "/key Escape");
-                Assert.Equal("1|Resin:1=7", NjordKnarrShop.Zdo(ship).GetString(NjordKnarrShop.KeyPrices, ""));
+                // Rows by name: Resin's price is not a number and is left out.
+                TestWorld.Run("/type #1 abc", "/type #2 7", "/click shut", "/click Save", "/key Escape");
+                Assert.Equal("1|Wood:1=7", NjordKnarrShop.Zdo(ship).GetString(NjordKnarrShop.KeyPrices, ""));
 
                 TestWorld.Run("/player 2002 Bjorn", "/give Coins 30");
                 Assert.Contains("Her hold is her trader's while the shop is open", TestWorld.Run("/use"));
                 Assert.False(chest.CheckAccess(2002L));
                 Assert.True(chest.CheckAccess(myId));
 
-                TestWorld.Run("/use alt", "/type #1 3");
+                TestWorld.Run("/use alt", "/type #1 5");
+                Assert.Contains("That is 35 coins; you have 30.", TestWorld.Run("/click Buy", "/wait 0.1", "/screen"));
+                TestWorld.Run("/type #1 3");
                 Assert.Contains("Bought for 21 coins.", TestWorld.Run("/click Buy"));
-                Assert.Equal(3, Me.GetInventory().CountItems("$item_resin"));
+                Assert.Equal(3, Me.GetInventory().CountItems("$item_wood"));
                 Assert.Equal(9, Me.GetInventory().CountItems("$item_coins"));
-                Assert.Equal(17, chest.GetInventory().CountItems("$item_resin"));
+                Assert.Equal(17, chest.GetInventory().CountItems("$item_wood"));
                 Assert.Equal(21, chest.GetInventory().CountItems("$item_coins"));
                 Assert.Contains(NjordKnarrClient.LastApplied, File.ReadAllLines(Path.Combine(TestWorld.ConfigFolder, "weldevex.njord.shop-inbox.txt")));
                 Assert.Empty(NjordKnarrShop.OwedTo(ship, 2002L));
