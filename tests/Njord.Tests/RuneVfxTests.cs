@@ -17,14 +17,15 @@ namespace Njord.Tests
             UnityEngine.Object.FindObjectsOfType<SpriteRenderer>()
                 .Where(s => s.gameObject.name == "NjordRune" && Vector3.Distance(s.transform.position, near) < r).ToArray();
 
-        // A Karve spawned off the player at (60, 31, z) facing the sea (+x), the player at her helm.
+        // A Karve spawned off the player at (60, 31, z) facing the sea (+x), the player at her helm (a
+        // physics step later, when the sail engine has seen him take it).
         private static Ship KarveAtHelm(float z)
         {
             TestWorld.Run(Goto(new Vector3(60f, 31f, z)));
             World.Player.transform.rotation = Quaternion.LookRotation(Vector3.right);
             TestWorld.Run("/spawn Karve", "/wait 0.5");
             Ship ship = UnityEngine.Object.FindObjectsOfType<Ship>().OrderBy(s => Vector3.Distance(s.transform.position, new Vector3(68f, 30f, z))).First();
-            TestWorld.Run(Goto(ship.m_shipControlls.transform.position + ship.transform.forward + Vector3.up), "/wait 1", "/look rudder", "/use");
+            TestWorld.Run(Goto(ship.m_shipControlls.transform.position + ship.transform.forward + Vector3.up), "/wait 1", "/look rudder", "/use", "/wait 0.1");
             return ship;
         }
 
