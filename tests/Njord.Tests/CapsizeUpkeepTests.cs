@@ -25,8 +25,7 @@ namespace Njord.Tests
 
         private static void Sink(Ship ship)
         {
-            if (ship != null) ZNetScene.instance.Destroy(ship.gameObject);
-            World.Frame();
+            TestWorld.Remove(ship);
         }
 
         private static float Health(Ship ship) => ship.GetComponent<WearNTear>().GetHealth();

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using Njord.Core;
@@ -17,13 +16,11 @@ namespace Njord.Tests
 
         private static Player Me => Player.m_localPlayer;
 
-        private static string Goto(Vector3 at) => string.Format(CultureInfo.InvariantCulture, "/goto {0} {1} {2}", at.x, at.y, at.z);
-
         private static Ship SpawnKnarr(float z)
         {
             var before = Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
             Me.transform.rotation = Quaternion.LookRotation(Vector3.right);
-            TestWorld.Run(Goto(new Vector3(40f, 31f, z)), "/spawn Trailership");
+            TestWorld.Run(TestWorld.Goto(new Vector3(40f, 31f, z)), "/spawn Trailership");
             return Object.FindObjectsByType<Ship>(FindObjectsSortMode.None).Except(before).Single();
         }
 
@@ -31,7 +28,7 @@ namespace Njord.Tests
         private static string AtHold(Ship ship, params string[] then)
         {
             Vector3 hold = ship.GetComponentInChildren<Container>().transform.position;
-            return TestWorld.Run(new[] { Goto(hold + new Vector3(0f, 0.5f, 1f)), "/look piece_chest" }.Concat(then).ToArray());
+            return TestWorld.Run(new[] { TestWorld.Goto(hold + new Vector3(0f, 0.5f, 1f)), "/look piece_chest" }.Concat(then).ToArray());
         }
 
         private static GameObject Item(string name) => ObjectDB.instance.GetItemPrefab(name);
@@ -40,8 +37,7 @@ namespace Njord.Tests
         {
             NjordKnarrShopPanel.Close();
             TestWorld.Run("/key Escape");
-            foreach (Component c in things) if (c != null) ZNetScene.instance.Destroy(c.gameObject);
-            World.Frame();
+            TestWorld.Remove(things);
         }
 
         [Fact]
@@ -82,7 +78,7 @@ namespace Njord.Tests
                 NjordKnarrShop.Hold(ship).AddItem(Item("Wood"), 750);   // 1500 kg, Knarr_CargoHeavyKg
                 float cap = NjordConfig.MaxSpeed_Knarr.Value * NjordConfig.Knarr_CargoHeavySpeed.Value;
                 Vector3 helm = ship.m_shipControlls.transform.position;
-                TestWorld.Run(Goto(helm), "/look rudder", "/use", "/sail full", "/wait 25");
+                TestWorld.Run(TestWorld.Goto(helm), "/look rudder", "/use", "/sail full", "/wait 25");
 
                 Assert.Equal(cap, NjordShipSpeed.GetMaxSpeedForShip(ship), 3);
                 Assert.InRange(ship.m_body.linearVelocity.magnitude, cap - 1f, cap + 0.5f);   // unladen she makes 21
@@ -98,7 +94,7 @@ namespace Njord.Tests
         public void Moored_by_a_trader_her_crates_sell_for_the_distance_they_came_and_the_coins_go_in_her_hold()
         {
             Ship ship = SpawnKnarr(-190f);
-            TestWorld.Run(Goto(new Vector3(30f, 33f, -190f)), "/spawn Haldor");
+            TestWorld.Run(TestWorld.Goto(new Vector3(30f, 33f, -190f)), "/spawn Haldor");
             Trader trader = Object.FindObjectsByType<Trader>(FindObjectsSortMode.None).OrderBy(t => Vector3.Distance(t.transform.position, Me.transform.position)).First();
             try
             {
@@ -120,7 +116,7 @@ namespace Njord.Tests
         public void Selling_is_refused_while_she_sails_and_with_no_crates_the_trader_trades_as_usual()
         {
             Ship ship = SpawnKnarr(-210f);
-            TestWorld.Run(Goto(new Vector3(30f, 33f, -210f)), "/spawn Haldor");
+            TestWorld.Run(TestWorld.Goto(new Vector3(30f, 33f, -210f)), "/spawn Haldor");
             Trader trader = Object.FindObjectsByType<Trader>(FindObjectsSortMode.None).OrderBy(t => Vector3.Distance(t.transform.position, Me.transform.position)).First();
             try
             {

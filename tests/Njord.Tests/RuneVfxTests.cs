@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using Njord.Core;
 using NjordHost;
@@ -10,8 +9,6 @@ namespace Njord.Tests
     // The rune VFX, run on this class's coast band: z between 340 and 460.
     public class RuneVfxTests
     {
-        private static string Goto(Vector3 p) => FormattableString.Invariant($"/goto {p.x:0.00} {p.y:0.00} {p.z:0.00}");
-
         // The live runes within r metres of a point.
         private static SpriteRenderer[] Runes(Vector3 near, float r) =>
             UnityEngine.Object.FindObjectsOfType<SpriteRenderer>()
@@ -21,19 +18,18 @@ namespace Njord.Tests
         // physics step later, when the sail engine has seen him take it).
         private static Ship KarveAtHelm(float z)
         {
-            TestWorld.Run(Goto(new Vector3(60f, 31f, z)));
+            TestWorld.Run(TestWorld.Goto(new Vector3(60f, 31f, z)));
             World.Player.transform.rotation = Quaternion.LookRotation(Vector3.right);
             TestWorld.Run("/spawn Karve", "/wait 0.5");
             Ship ship = UnityEngine.Object.FindObjectsOfType<Ship>().OrderBy(s => Vector3.Distance(s.transform.position, new Vector3(68f, 30f, z))).First();
-            TestWorld.Run(Goto(ship.m_shipControlls.transform.position + ship.transform.forward + Vector3.up), "/wait 1", "/look rudder", "/use", "/wait 0.1");
+            TestWorld.Run(TestWorld.Goto(ship.m_shipControlls.transform.position + ship.transform.forward + Vector3.up), "/wait 1", "/look rudder", "/use", "/wait 0.1");
             return ship;
         }
 
         private static void Sink(Ship ship)
         {
             TestWorld.Run("/key Space");
-            if (ship != null) ZNetScene.instance.Destroy(ship.gameObject);
-            World.Frame();
+            TestWorld.Remove(ship);
         }
 
         [Fact]
@@ -119,7 +115,7 @@ namespace Njord.Tests
         // The player at (20, 36, z) facing the sea (+x), with no rune of an earlier step still alive.
         private static Vector3 OnTheBeach(float z)
         {
-            TestWorld.Run(Goto(new Vector3(20f, 36f, z)));
+            TestWorld.Run(TestWorld.Goto(new Vector3(20f, 36f, z)));
             World.Player.transform.rotation = Quaternion.LookRotation(Vector3.right);
             TestWorld.Run("/wait 3");
             return World.Player.transform.position;

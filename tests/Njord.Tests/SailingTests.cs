@@ -14,12 +14,10 @@ namespace Njord.Tests
     {
         static Player Me => Player.m_localPlayer;
 
-        static string Goto(Vector3 p) => string.Format(CultureInfo.InvariantCulture, "/goto {0} {1} {2}", p.x, p.y, p.z);
-
         /// <summary>A hull spawned from the player standing in the shallows at (70, z), 8 m off her bow.</summary>
         static Ship Spawn(string prefab, float z)
         {
-            TestWorld.Run(Goto(new Vector3(70f, 31f, z)));
+            TestWorld.Run(TestWorld.Goto(new Vector3(70f, 31f, z)));
             Me.transform.rotation = Quaternion.LookRotation(Vector3.right);
             TestWorld.Run("/spawn " + prefab);
             return UnityEngine.Object.FindObjectsOfType<Ship>().Where(s => s.name.StartsWith(prefab + "("))
@@ -27,12 +25,12 @@ namespace Njord.Tests
         }
 
         static void TakeHelm(Ship ship) =>
-            TestWorld.Run(Goto(ship.transform.position + Vector3.up * 1.5f), "/look rudder", "/use");
+            TestWorld.Run(TestWorld.Goto(ship.transform.position + Vector3.up * 1.5f), "/look rudder", "/use");
 
         /// <summary>The player swims off to the shallows and the hulls are taken out of the world.</summary>
         static void Clear(float z, params Ship[] ships)
         {
-            TestWorld.Run(Goto(new Vector3(70f, 31f, z)), "/wait 0.7");
+            TestWorld.Run(TestWorld.Goto(new Vector3(70f, 31f, z)), "/wait 0.7");
             foreach (Ship ship in ships.Where(s => s != null))
             {
                 ship.m_nview.ClaimOwnership();
@@ -177,7 +175,7 @@ namespace Njord.Tests
                 Assert.Equal(Me.GetPlayerID(), Controller(ship));
 
                 // Off the boat she is kept for half a second, then released.
-                TestWorld.Run(Goto(new Vector3(70f, 31f, 200f)), "/wait 0.3");
+                TestWorld.Run(TestWorld.Goto(new Vector3(70f, 31f, 200f)), "/wait 0.3");
                 Assert.Equal(Me.GetPlayerID(), Controller(ship));
                 TestWorld.Run("/wait 0.4");
                 Assert.Equal(0L, Controller(ship));
@@ -203,7 +201,7 @@ namespace Njord.Tests
                 Assert.Equal(Me.GetPlayerID(), Controller(ship));
 
                 // Once the local player has left her, the request is granted and the hull goes to that peer.
-                TestWorld.Run(Goto(new Vector3(70f, 31f, 220f)), "/wait 0.7");
+                TestWorld.Run(TestWorld.Goto(new Vector3(70f, 31f, 220f)), "/wait 0.7");
                 ZRoutedRpc.instance.StandInReceive(peerId, "Njord_RequestControl", id, sailorId);
                 Assert.Equal(sailorId, Controller(ship));
                 Assert.Equal(peerId, ship.m_nview.GetZDO().GetOwner());
@@ -260,7 +258,7 @@ namespace Njord.Tests
                 Assert.Equal(to.x - 10f, Plugin.HudPositionX.Value);
                 Assert.Contains($"HudPositionY = {(to.y - 10f).ToString(CultureInfo.InvariantCulture)}", File.ReadAllText(cfg));
 
-                TestWorld.Run(Goto(new Vector3(70f, 31f, 230f)), "/wait 0.7");
+                TestWorld.Run(TestWorld.Goto(new Vector3(70f, 31f, 230f)), "/wait 0.7");
                 Assert.DoesNotContain("Vessel:", StubEngine.DescribeScreen());
                 Assert.DoesNotContain("Release", StubEngine.DescribeScreen());
             }

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using Njord.Core;
@@ -23,8 +22,6 @@ namespace Njord.Tests
 
         private static Ship[] Ships() => Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
 
-        private static string Goto(Vector3 at) => string.Format(CultureInfo.InvariantCulture, "/goto {0} {1} {2}", at.x, at.y, at.z);
-
         private static Trader Her()
         {
             TestWorld.Run("/goto 0 40 0");
@@ -37,7 +34,7 @@ namespace Njord.Tests
         private static Trader OpenPanel(string tab = null)
         {
             Trader her = Her();
-            TestWorld.Run(Goto(her.transform.position + new Vector3(1f, 0f, 1f)), "/look Harbourmaster", "/use");
+            TestWorld.Run(TestWorld.Goto(her.transform.position + new Vector3(1f, 0f, 1f)), "/look Harbourmaster", "/use");
             Assert.True(NjordShipwrightPanel.IsOpen);
             if (tab != null) TestWorld.Run("/click " + tab);
             return her;
@@ -50,9 +47,8 @@ namespace Njord.Tests
 
         private static void Destroy(params Ship[] ships)
         {
-            foreach (Ship ship in ships) if (ship != null) ZNetScene.instance.Destroy(ship.gameObject);
             NjordShipwrightPanel.Close();
-            World.Frame();
+            TestWorld.Remove(ships);
         }
 
         [Fact]
@@ -107,7 +103,7 @@ namespace Njord.Tests
             try
             {
                 OpenPanel();
-                TestWorld.Run(Goto(ship.transform.position + Vector3.up * 1.5f), "/wait 0.5", "/click Refit");
+                TestWorld.Run(TestWorld.Goto(ship.transform.position + Vector3.up * 1.5f), "/wait 0.5", "/click Refit");
                 GiveKarvePrice(2);
                 string screen = TestWorld.Run("/click #2 Refit", "/wait 0.1", "/screen");
 
@@ -207,7 +203,7 @@ namespace Njord.Tests
         public void Crates_that_do_not_fit_are_dropped_in_front_of_the_player()
         {
             Trader her = Her();
-            TestWorld.Run(Goto(her.transform.position + new Vector3(1f, 0f, 1f)), $"/give Coins {NjordTrade.GoodsPrice * 3}");
+            TestWorld.Run(TestWorld.Goto(her.transform.position + new Vector3(1f, 0f, 1f)), $"/give Coins {NjordTrade.GoodsPrice * 3}");
             GameObject wood = ObjectDB.instance.GetItemPrefab("Wood");
             int slots = Pack.GetWidth() * Pack.GetHeight(), woodAdded = 0;
             while (Pack.GetAllItems().Count < slots - 1 && Pack.AddItem(wood, 50)) woodAdded += 50;
@@ -240,7 +236,7 @@ namespace Njord.Tests
             Assert.False(NjordShipwrightPanel.IsOpen);
 
             Trader her = OpenPanel();
-            TestWorld.Run(Goto(her.transform.position + new Vector3(0f, 0f, 21f)));
+            TestWorld.Run(TestWorld.Goto(her.transform.position + new Vector3(0f, 0f, 21f)));
             Assert.False(NjordShipwrightPanel.IsOpen);
 
             OpenPanel();

@@ -40,8 +40,7 @@ namespace Njord.Tests
         private static void Remove(params Component[] things)
         {
             NjordTames.ClearMarks();
-            foreach (Component thing in things)
-                if (thing != null) ZNetScene.instance.Destroy(thing.gameObject);
+            TestWorld.Remove(things);
             TestWorld.Run("/wait 1.1");
         }
 

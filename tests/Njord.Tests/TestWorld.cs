@@ -2,8 +2,10 @@
 // output captured so a test can read what a step printed.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using NjordHost;
+using UnityEngine;
 
 namespace Njord.Tests
 {
@@ -32,5 +34,15 @@ namespace Njord.Tests
         }
 
         public static string ConfigFolder => Path.Combine(RunFolder, "BepInEx", "config");
+
+        /// <summary>The host's /goto to a point, in the invariant culture.</summary>
+        public static string Goto(Vector3 p) => string.Format(CultureInfo.InvariantCulture, "/goto {0} {1} {2}", p.x, p.y, p.z);
+
+        /// <summary>Takes what a test spawned out of the world as the game destroys a networked object, then steps a frame.</summary>
+        public static void Remove(params Component[] things)
+        {
+            foreach (Component thing in things) if (thing != null) ZNetScene.instance.Destroy(thing.gameObject);
+            World.Frame();
+        }
     }
 }
