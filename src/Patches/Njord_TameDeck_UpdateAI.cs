@@ -251,6 +251,7 @@ namespace Njord.Patches
             }
 
             windIcon.color = colorToSet;
+            Njord_Telemetry.WindUIColor = colorToSet;
         }
     }
 }

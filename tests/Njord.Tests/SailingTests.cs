@@ -66,10 +66,11 @@ namespace Njord.Tests
         }
 
         /// <summary>Wind_AlwaysFull off: the throttle is 1 astern, 0.75 abeam, 0.375 at 110° and nil in the dead
-        /// zone past 130°; the wind dial turns to her angle and goes red in the dead zone.</summary>
+        /// zone past 130°; the wind dial turns to her angle and goes red in the dead zone, and so does the HUD's colour line.</summary>
         [Fact]
         public void The_wind_throttle_falls_off_past_90_degrees_and_the_dead_zone_stops_her()
         {
+            TestWorld.Boot();
             NjordConfig.Wind_AlwaysFull.Value = false;
             var speeds = new float[4];
             try
@@ -92,6 +93,8 @@ namespace Njord.Tests
                         Color dial = Hud.instance.m_shipWindIcon.color;
                         if (i == 0) Assert.Equal(Color.green, dial);
                         if (i == 3) Assert.Equal(new Color(1f, 0.2f, 0.2f, 1f), dial);
+                        // The helm HUD's colour line, as the plugin draws it, follows the dial.
+                        if (i == 3) Assert.Contains("UI Color:        (1.00, 0.20, 0.20)", StubEngine.DescribeScreen());
                     }
                     finally { Clear(z, ship); }
                 }
