@@ -83,7 +83,6 @@ public partial class Character : MonoBehaviour
     public Collider GetLastGroundCollider() => m_lastGroundCollider;
     public bool IsSwimming() => m_swimming;
     public bool InWater() => m_inWater;
-    public bool IsAttached() => m_attached;
 
     // The ship under the character's feet, or the one it sits on at an attach point.
     public Ship GetStandingOnShip()

@@ -38,9 +38,6 @@ public static partial class StubActors
         return null;
     }
 
-    // The hovered object's hover text, or null when it has none.
-    public static string HoverText(Player player) => Find<Hoverable>(player.GetHoverObject())?.GetHoverText();
-
     // Use (or alt-use) the hovered object; false when it cannot be used.
     public static bool Use(Player player, bool alt)
     {

@@ -24,7 +24,6 @@ public partial class Trader : MonoBehaviour, Hoverable, Interactable
     [System.Serializable]
     public partial class ConditionalDialog
     {
-        public string m_keyCondition = "";
         public List<string> m_dialog = new List<string>();
     }
 

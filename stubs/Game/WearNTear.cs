@@ -19,7 +19,6 @@ public partial class WearNTear : MonoBehaviour
     }
 
     public float GetHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) : m_health;
-    public float GetHealthPercentage() => m_health > 0f ? Mathf.Clamp01(GetHealth() / m_health) : 0f;
 
     public void Damage(HitData hit)
     {

@@ -34,7 +34,6 @@ public partial class ZPackage
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
     public int GetPos() => (int)m_stream.Position;
-    public void SetPos(int pos) => m_stream.Position = pos;
 
     public void Write(int data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);

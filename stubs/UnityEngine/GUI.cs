@@ -155,8 +155,6 @@ namespace UnityEngine
         static GUISkin s_Skin;
         public static GUISkin skin { get => s_Skin ??= new GUISkin(); set => s_Skin = value; }
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
         public static bool changed { get; set; }
         public static int depth { get; set; }

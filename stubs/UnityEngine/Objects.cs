@@ -26,7 +26,6 @@ namespace UnityEngine
         public HideFlags hideFlags;
 
         public virtual string name { get => m_Name; set => m_Name = value ?? ""; }
-        public int GetInstanceID() => m_InstanceID;
         public override string ToString() => m_Destroyed ? "null" : $"{name} ({GetType().FullName})";
         public override int GetHashCode() => m_InstanceID;
         public override bool Equals(object other) => other is Object o ? Same(this, o) : other is null && m_Destroyed;
@@ -347,8 +346,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_Parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.m_Parent != null) t = t.m_Parent; return t; } }
-        public int childCount => m_Children.Count;
-        public Transform GetChild(int index) => m_Children[index];
         public IEnumerator GetEnumerator() => m_Children.ToList().GetEnumerator();
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t.m_Parent) if (t == parent) return true; return false; }
 
@@ -395,7 +392,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_LocalPosition; set { m_LocalPosition = value; } }
         public Quaternion localRotation { get => m_LocalRotation; set { m_LocalRotation = value.normalized; } }
         public Vector3 localScale { get => m_LocalScale; set { m_LocalScale = value; } }
-        public Vector3 localEulerAngles { get => m_LocalRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {

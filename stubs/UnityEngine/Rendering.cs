@@ -42,13 +42,11 @@ namespace UnityEngine
         public override int width { get => m_W; set { } }
         public override int height { get => m_H; set { } }
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < m_W && y < m_H) m_Pixels[y * m_W + x] = color; }
-        public Color GetPixel(int x, int y) => m_Pixels[Mathf.Clamp(y, 0, m_H - 1) * m_W + Mathf.Clamp(x, 0, m_W - 1)];
         public void SetPixels(Color[] colors)
         {
             if (colors == null || colors.Length != m_Pixels.Length) throw new ArgumentException("Texture2D.SetPixels: the array size does not match the texture size.");
             Array.Copy(colors, m_Pixels, colors.Length);
         }
-        public Color[] GetPixels() => (Color[])m_Pixels.Clone();
         public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable = false) { }
     }
@@ -414,9 +412,6 @@ namespace UnityEngine
         internal override void OnRemoved() => s_Systems.Remove(this);
         internal override void OnActivated() { if (m_Main.playOnAwake) Play(false); }
 
-        public bool isPlaying => m_Playing;
-        public bool isEmitting => m_Emitting;
-        public int particleCount => m_Particles.Count;
         public float time => m_Time;
 
         IEnumerable<ParticleSystem> WithChildren(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
