@@ -282,7 +282,7 @@ namespace Njord.Core
         /// Resolves the peer that owns the given player's character. Returns 0 when no
         /// such player is found.
         /// </summary>
-        private static long ResolveControllerPeer(long playerID)
+        internal static long ResolveControllerPeer(long playerID)
         {
             List<Player> players = Player.GetAllPlayers();
             if (players == null) return 0L;
