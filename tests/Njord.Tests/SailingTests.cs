@@ -199,6 +199,11 @@ namespace Njord.Tests
                 sailor.GetComponent<ZNetView>().GetZDO().SetOwner(peerId);
                 ZDOID id = ship.m_nview.GetZDO().m_uid;
 
+                // An authority update is the server's word alone: a peer naming a helmsman is not acted on.
+                ZRoutedRpc.instance.StandInReceive(peerId, "Njord_AuthorityUpdate", id, sailorId);
+                Assert.Equal(0L, Controller(ship));
+                Assert.NotEqual(peerId, ship.m_nview.GetZDO().GetOwner());
+
                 TakeHelm(ship);
                 ZRoutedRpc.instance.StandInReceive(peerId, "Njord_RequestControl", id, sailorId);
                 Assert.Equal(Me.GetPlayerID(), Controller(ship));
