@@ -118,6 +118,8 @@ public static class Njord_Telemetry
         ReadinessTimer = readinessTimer;
         ReadinessMax = 0.35f;
 
+        // A sample UpdateSpeed has already taken is not taken again, so its rate stands.
+        if (SpeedCurrent == _lastSpeed) return;
         float now = Time.time;
         // No rate is computed while the stored time is still 0, or when no time has passed; the
         // rate measures SpeedCurrent as last set by UpdateSpeed.

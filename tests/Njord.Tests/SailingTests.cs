@@ -51,6 +51,7 @@ namespace Njord.Tests
                 TestWorld.Run("/sail back", "/wait 2");
                 float astern = ship.GetSpeed();
                 Assert.True(astern < -0.4f, $"astern {astern}");
+                Assert.True(Njord_Telemetry.SpeedGainPerSecond < 0f, $"gain {Njord_Telemetry.SpeedGainPerSecond}");
                 // The game's own sail and oars are zeroed; Njord's force is the only push.
                 Assert.Equal(0f, ship.m_sailForceFactor);
                 Assert.Equal(0f, ship.m_backwardForce);
