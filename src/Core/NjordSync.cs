@@ -178,9 +178,9 @@ namespace Njord.Core
             if (ZNet.instance == null || !ZNet.instance.IsServer())
                 return;
 
-            // IsAdmin is checked against the sender's routed-RPC UID turned into a string, so the
-            // match holds only if the admin list stores entries in that same form.
-            if (!ZNet.instance.IsAdmin(sender.ToString()))
+            // The admin list holds platform ids, so the sender is looked up by its peer's host name;
+            // the server's own session is admin.
+            if (!NjordRole.SenderIsAdmin(sender))
             {
                 // Non-admin tried to change config
                 BroadcastConfig(); // Reset them to server’s authoritative settings
