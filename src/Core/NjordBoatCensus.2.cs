@@ -82,7 +82,8 @@ public static class NjordBoatCensus
                 if (!done) yield return null;
             }
             // Prefabs with no boats are left out of the map, not stored as zero.
-            if (found.Count > 0) counts[prefab] = found.Count;
+            string key = NjordAltetecExport.CleanPrefab(prefab);
+            if (found.Count > 0) counts[key] = (counts.TryGetValue(key, out int had) ? had : 0) + found.Count;
             yield return null;
         }
 
@@ -115,8 +116,8 @@ public static class NjordBoatCensus
     }
 
     /// <summary>
-    /// Names of the registered prefabs that carry a Ship component, cleaned
-    /// through NjordAltetecExport.CleanPrefab.
+    /// Names of the registered prefabs that carry a Ship component, as registered;
+    /// Sweep keys their counts by NjordAltetecExport.CleanPrefab.
     /// </summary>
     static List<string> DiscoverShipPrefabs()
     {
@@ -130,9 +131,8 @@ public static class NjordBoatCensus
                 if (string.IsNullOrEmpty(raw)) continue;
                 var go = scene.GetPrefab(raw);
                 if (go == null || go.GetComponent<Ship>() == null) continue;
-                // Several raw names may clean to the same string; each then runs its own sweep and
-                // the later count overwrites the earlier.
-                result.Add(NjordAltetecExport.CleanPrefab(raw));
+                // Several raw names may clean to the same string; Sweep adds their counts together.
+                result.Add(raw);
             }
         }
         catch (Exception ex)

@@ -3,8 +3,8 @@
  * CensusLoop waits 30 seconds, then repeats Sweep until the world closes, and clears its running
  * flag when it exits. Sweep finds the ship prefabs and then calls Step on each one in turn. Step
  * advances the shared _sweepIndex cursor one call at a time until the game's iterator reports
- * done. Prefab names pass through NjordAltetecExport.CleanPrefab, and the cleaned name is used
- * both for the lookup and as the key in the tally given to SetCensus.
+ * done. The registered prefab name is used for the lookup, and its NjordAltetecExport.CleanPrefab
+ * form as the key in the tally given to SetCensus.
  */
 using System;
 using System.Collections;
@@ -127,7 +127,8 @@ namespace Njord.Core
                 // at least one boat.
                 if (found.Count > 0)
                 {
-                    counts[prefabs[p]] = found.Count;
+                    string key = NjordAltetecExport.CleanPrefab(prefabs[p]);
+                    counts[key] = (counts.TryGetValue(key, out int had) ? had : 0) + found.Count;
                 }
                 yield return null;
             }
@@ -186,9 +187,9 @@ namespace Njord.Core
                     GameObject prefab = scene.GetPrefab(name);
                     if (prefab != null && prefab.GetComponent<Ship>() != null)
                     {
-                        // Kept under the cleaned name, which Sweep hands to the iterator and uses
-                        // as the tally key.
-                        prefabs.Add(NjordAltetecExport.CleanPrefab(name));
+                        // Kept under the registered name, which Sweep hands to the iterator; the
+                        // tally key is its cleaned form.
+                        prefabs.Add(name);
                     }
                 }
             }
