@@ -337,7 +337,9 @@ namespace Njord.Core
                     {
                         NjordDebug.Warn($"[Harbour] Refused an unclaimed siting report from {sender}; " +
                                         "asking that machine to remove her again.");
-                        try { ZRoutedRpc.instance?.InvokeRoutedRPC(sender, RpcUnsite, new ZPackage()); }
+                        var unsite = new ZPackage();
+                        unsite.Write(stand);
+                        try { ZRoutedRpc.instance?.InvokeRoutedRPC(sender, RpcUnsite, unsite); }
                         catch (Exception ex) { NjordDebug.Warn($"[Harbour] Could not ask {sender} to undo it: {ex.Message}"); }
                         return;
                     }
@@ -353,10 +355,10 @@ namespace Njord.Core
             }
         }
 
-        // The server refused her, so the machine that built her removes her again.
+        // The server refused her, so the machine that built her removes her again (only her, where she stands).
         private static void RPC_Unsite(long sender, ZPackage pkg)
         {
-            int removed = RemoveExisting();
+            int removed = RemoveExisting(pkg.ReadVector3());
             _placed = false;
             NjordDebug.Log("[Harbour] The server refused this placement, so she has been removed " +
                            $"again ({removed}). You are probably not an admin on this server.");
