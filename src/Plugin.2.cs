@@ -139,10 +139,10 @@ namespace Njord
             {
                 try
                 {
-                    if (args.Length < 1) { Say("Usage: njord.vfx.orientation <flat|flatinv|upright|camera>"); return; }
+                    if (args.Length < 2) { Say("Usage: njord.vfx.orientation <flat|flatinv|upright|camera>"); return; }
                     // Lower-casing makes the argument match regardless of case, so "Flat" and
                     // "FLAT" both work.
-                    string choice = args[0].ToLowerInvariant();
+                    string choice = args[1].ToLowerInvariant();
                     switch (choice)
                     {
                         case "flat": NjordRunePiggyback_SetOrientation("Flat"); break;
