@@ -19,6 +19,8 @@ namespace Njord
         private static bool _inited = false;
         private const int POOL_INITIAL = 64;
         private const int POOL_MAX = 1024;
+        // Runes made so far, in the pool or playing; no more than POOL_MAX are made.
+        private static int _made;
         private static GameObject _poolRoot;
         private static Texture2D _runeTex;
         private static Sprite _runeSprite;
@@ -86,6 +88,7 @@ namespace Njord
 
         private static GameObject CreatePooledGO()
         {
+            _made++;
             var go = new GameObject("NjordRune");
             go.transform.SetParent(_poolRoot.transform, false);
             var sr = go.AddComponent<SpriteRenderer>();
@@ -136,7 +139,7 @@ namespace Njord
             if (!_inited) EnsureInit();
             // The pool is FIFO. The oldest returned rune is reused first.
             if (_pool.Count > 0) return _pool.Dequeue();
-            if (_pool.Count + 1 <= POOL_MAX) return CreatePooledGO();
+            if (_made < POOL_MAX) return CreatePooledGO();
             return null;
         }
 
