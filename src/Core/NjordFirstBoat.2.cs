@@ -114,6 +114,10 @@ namespace Njord.Core
 
         private static void RPC_Grant(long sender, ZPackage pkg)
         {
+            // Only the server grants: on the host its own session id, on a client the server peer's.
+            if (ZNet.instance == null
+                || (ZNet.instance.IsServer() ? sender != ZDOMan.GetSessionID() : ZNet.instance.GetServerPeer()?.m_uid != sender))
+                return;
             RequestPending = false;
             if (pkg == null)
                 return;
@@ -196,7 +200,10 @@ namespace Njord.Core
             try
             {
                 if (pkg.ReadInt() != WireVersion)
+                {
+                    Deny(sender, "The hull could not be launched. Speak to the Harbourmaster again.");
                     return;
+                }
                 long playerId = pkg.ReadLong();
                 string playerName = pkg.ReadString();
                 // Optional client-known harbour: when the client sends non-zero coordinates they are
@@ -231,12 +238,19 @@ namespace Njord.Core
                     Deny(sender, "This harbour gives nothing away.");
                     return;
                 }
-                if (playerId == 0L)
+                // The player named must be the one whose character the sending peer owns.
+                if (playerId == 0L || NjordAuthorityEngine.ResolveControllerPeer(playerId) != sender)
                 {
                     Deny(sender, "The Harbourmaster does not know who you are.");
                     return;
                 }
                 LoadLedger();
+                // An unreadable ledger would read as nobody having had a hull.
+                if (!_loaded)
+                {
+                    Deny(sender, "The hull could not be launched. Speak to the Harbourmaster again.");
+                    return;
+                }
                 if (Granted.ContainsKey(playerId))
                 {
                     Deny(sender, "You have had your hull from me. There is only the one.");
@@ -278,6 +292,7 @@ namespace Njord.Core
             catch (Exception e)
             {
                 NjordDebug.Warn("[FirstBoat] A request could not be answered: " + e.Message);
+                Deny(sender, "The hull could not be launched. Speak to the Harbourmaster again.");
             }
         }
 
@@ -337,6 +352,7 @@ namespace Njord.Core
             }
             catch (Exception e)
             {
+                _loaded = false;
                 NjordDebug.Warn("[FirstBoat] Could not read " + LedgerPath + ": " + e.Message);
             }
         }

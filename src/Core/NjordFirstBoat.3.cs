@@ -87,6 +87,9 @@ namespace Njord.Core
 
         private static void RPC_Grant(long sender, ZPackage pkg)
         {
+            // Only the server grants: on the host its own session id, on a client the server peer's.
+            if (ZNet.instance == null
+                || (ZNet.instance.IsServer() ? sender != ZDOMan.GetSessionID() : ZNet.instance.GetServerPeer()?.m_uid != sender)) return;
             RequestPending = false;
             if (pkg == null) return;
 
@@ -149,14 +152,17 @@ namespace Njord.Core
 
             try
             {
-                if (pkg.ReadInt() != WireVersion) return;
+                if (pkg.ReadInt() != WireVersion) { Deny(sender, "The hull could not be launched. Speak to the Harbourmaster again."); return; }
                 long id     = pkg.ReadLong();
                 string name = pkg.ReadString();
 
                 if (!Enabled)                          { Deny(sender, "This harbour gives nothing away."); return; }
-                if (id == 0)                           { Deny(sender, "The Harbourmaster does not know who you are."); return; }
+                // The player named must be the one whose character the sending peer owns.
+                if (id == 0 || NjordAuthorityEngine.ResolveControllerPeer(id) != sender) { Deny(sender, "The Harbourmaster does not know who you are."); return; }
 
                 LoadLedger();
+                // An unreadable ledger would read as nobody having had a hull.
+                if (!_loaded)                          { Deny(sender, "The hull could not be launched. Speak to the Harbourmaster again."); return; }
                 if (Granted.ContainsKey(id))           { Deny(sender, "You have had your hull from me. There is only the one."); return; }
 
                 string prefab = NjordConfig.Vendor_FirstBoat_Hull != null
@@ -190,6 +196,7 @@ namespace Njord.Core
             catch (Exception ex)
             {
                 NjordDebug.Warn("[FirstBoat] A request could not be answered: " + ex.Message);
+                Deny(sender, "The hull could not be launched. Speak to the Harbourmaster again.");
             }
         }
 
@@ -240,6 +247,7 @@ namespace Njord.Core
             }
             catch (Exception ex)
             {
+                _loaded = false;
                 NjordDebug.Warn("[FirstBoat] Could not read " + LedgerPath + ": " + ex.Message);
             }
         }

@@ -30,7 +30,8 @@ namespace Njord.Core
 		public const string RpcDeny = "Njord_FirstBoatDeny";
 
 		/// <summary>
-		/// The RPC payload layout. Readers that see another version ignore the package.
+		/// The RPC payload layout. Readers that see another version ignore the package; the server
+		/// still refuses such a request, so the requester is not left waiting.
 		/// </summary>
 		public const int WireVersion = 1;
 
@@ -177,6 +178,13 @@ namespace Njord.Core
 		/// <summary>Client side: your hull has been granted; launch it.</summary>
 		private static void RPC_Grant(long sender, ZPackage pkg)
 		{
+			// Only the server grants: on the host its own session id, on a client the server peer's.
+			if (ZNet.instance == null
+			    || (ZNet.instance.IsServer() ? sender != ZDOMan.GetSessionID() : ZNet.instance.GetServerPeer()?.m_uid != sender))
+			{
+				return;
+			}
+
 			RequestPending = false;
 
 			if (pkg == null)
@@ -296,6 +304,7 @@ namespace Njord.Core
 			{
 				if (pkg.ReadInt() != WireVersion)
 				{
+					Deny(sender, NjordText.En("njord_first_launch_failed"));
 					return;
 				}
 
@@ -334,13 +343,21 @@ namespace Njord.Core
 					return;
 				}
 
-				if (playerId == 0L)
+				// The player named must be the one whose character the sending peer owns.
+				if (playerId == 0L || NjordAuthorityEngine.ResolveControllerPeer(playerId) != sender)
 				{
 					Deny(sender, NjordText.En("njord_wire_first_who"));
 					return;
 				}
 
 				LoadLedger();
+
+				// An unreadable ledger would read as nobody having had a hull.
+				if (!_loaded)
+				{
+					Deny(sender, NjordText.En("njord_first_launch_failed"));
+					return;
+				}
 
 				if (Granted.ContainsKey(playerId))
 				{
@@ -389,6 +406,7 @@ namespace Njord.Core
 			catch (Exception ex)
 			{
 				NjordDebug.Warn("[FirstBoat] A request could not be answered: " + ex.Message);
+				Deny(sender, NjordText.En("njord_first_launch_failed"));
 			}
 		}
 
@@ -467,6 +485,7 @@ namespace Njord.Core
 			}
 			catch (Exception ex)
 			{
+				_loaded = false;
 				NjordDebug.Warn("[FirstBoat] Could not read " + LedgerPath + ": " + ex.Message);
 			}
 		}

@@ -175,6 +175,28 @@ namespace Njord.Tests
         }
 
         [Fact]
+        public void A_peer_can_neither_claim_another_players_first_hull_nor_grant_one()
+        {
+            const long peerId = 778001L;
+            long id = Me.GetPlayerID();
+            Her();
+            NjordFirstBoat.Revoke(id);
+            Ship[] before = Ships();
+            var ask = new ZPackage();
+            ask.Write(NjordFirstBoat.WireVersion); ask.Write(id); ask.Write("Ingrid");
+            var grant = new ZPackage();
+            grant.Write(NjordFirstBoat.WireVersion); grant.Write("Raft"); grant.Write(NjordHarbour.Launch); grant.Write(Vector3.right); grant.Write("Ingrid's Pride");
+
+            ZRoutedRpc.instance.StandInReceive(peerId, NjordFirstBoat.RpcRequest, ask);
+            ZRoutedRpc.instance.StandInReceive(peerId, NjordFirstBoat.RpcGrant, grant);
+
+            Ship[] spawned = Ships().Except(before).ToArray();
+            Destroy(spawned);
+            Assert.False(NjordFirstBoat.Revoke(id));   // the player's own grant is still unused
+            Assert.Empty(spawned);
+        }
+
+        [Fact]
         public void Trade_tab_sells_crates_for_coins_each_stamped_with_where_it_was_bought()
         {
             Trader her = OpenPanel("Trade Goods");
