@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using UnityEngine;
 
 namespace Njord.Core
@@ -90,8 +91,7 @@ namespace Njord.Core
                 cost.Error = "no cost is set";
                 return cost;
             }
-            // ForHull caches this result like any other, so it is served again for the same spec
-            // until Reset or a changed config value.
+            // ForHull does not cache this result, so the spec is read again once the database is up.
             if (ObjectDB.instance == null)
             {
                 cost.Error = "the item database is not up yet";
@@ -267,6 +267,10 @@ namespace Njord.Core
                 NjordDebug.Warn("[Shipwright] " + key + " is not for sale: " + parsed.Error +
                                 " (\"" + spec + "\").");
             }
+            if (ObjectDB.instance == null)
+            {
+                return parsed;
+            }
             Cache[key] = parsed;
             CachedSpec[key] = spec;
             return parsed;
@@ -360,7 +364,8 @@ namespace Njord.Core
             }
             for (int i = 0; i < cost.Lines.Count; i++)
             {
-                if (Have(inventory, cost.Lines[i]) < cost.Lines[i].Amount)
+                // Lines naming the same item are owed together.
+                if (Have(inventory, cost.Lines[i]) < cost.Lines.Where(l => l.SharedName == cost.Lines[i].SharedName).Sum(l => l.Amount))
                 {
                     return false;
                 }

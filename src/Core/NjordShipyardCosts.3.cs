@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Njord.Core
@@ -210,6 +211,9 @@ namespace Njord.Core
                 NjordDebug.Warn($"[Shipwright] {key} is not for sale: {cost.Error} (\"{spec}\").");
             }
 
+            // A price read before the item database is up is not kept.
+            if (ObjectDB.instance == null) return cost;
+
             Cache[key] = cost;
             CachedSpec[key] = spec;
             return cost;
@@ -273,7 +277,8 @@ namespace Njord.Core
             if (inventory == null || cost == null || !cost.IsValid) return false;
             foreach (var line in cost.Lines)
             {
-                if (Have(inventory, line) < line.Amount) return false;
+                // Lines naming the same item are owed together.
+                if (Have(inventory, line) < cost.Lines.Where(l => l.SharedName == line.SharedName).Sum(l => l.Amount)) return false;
             }
             return true;
         }

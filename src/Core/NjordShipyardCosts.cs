@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using UnityEngine;
 
@@ -267,9 +268,10 @@ namespace Njord.Core
 
             var cost = Parse(spec);
             // Invalid bills are cached too, so the warning repeats only when the spec text
-            // changes.
+            // changes; a bill parsed before the item database is up is not kept.
             if (!cost.IsValid)
                 NjordDebug.Warn("[Shipwright] " + key + " is not for sale: " + cost.Error + " (\"" + spec + "\").");
+            if (ObjectDB.instance == null) return cost;
 
             Cache[key] = cost;
             CachedSpec[key] = spec;
@@ -306,10 +308,10 @@ namespace Njord.Core
         public static bool CanAfford(Inventory inventory, Cost cost)
         {
             // A null inventory and a missing or invalid bill are never affordable, and every line
-            // must be covered in full.
+            // must be covered in full, together with the other lines of the same item.
             if (inventory == null || cost == null || !cost.IsValid) return false;
             foreach (var line in cost.Lines)
-                if (Have(inventory, line) < line.Amount) return false;
+                if (Have(inventory, line) < cost.Lines.Where(l => l.SharedName == line.SharedName).Sum(l => l.Amount)) return false;
             return true;
         }
 

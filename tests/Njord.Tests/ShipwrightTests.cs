@@ -316,6 +316,17 @@ namespace Njord.Tests
         }
 
         [Fact]
+        public void A_bill_asked_for_before_the_item_database_is_up_is_read_again_once_it_is()
+        {
+            ObjectDB db = ObjectDB.instance;
+            NjordShipyardCosts.Reset();
+            Object.DestroyImmediate(db);
+            try { Assert.False(NjordShipyardCosts.ForHull("Raft").IsValid); }
+            finally { new GameObject("_ObjectDB").AddComponent<ObjectDB>().CopyOtherDB(db); }
+            Assert.True(NjordShipyardCosts.ForHull("Raft").IsValid);
+        }
+
+        [Fact]
         public void Take_rechecks_the_whole_bill_and_removes_nothing_when_one_line_is_short()
         {
             var pack = new Inventory("test", null, 8, 4);
