@@ -397,8 +397,8 @@ namespace Njord
             // Store mapping
             ControlMap[uid] = playerID;
             
-            // Update local client's display state
-            CurrentController = playerID;
+            // Update local client's display state; another player's helm leaves it as it is
+            if (playerID == (Player.m_localPlayer?.GetPlayerID() ?? 0L)) CurrentController = playerID;
             
             // Clear out any old UI errors on successful handoff
             Njord.Core.Njord_Telemetry.ClearErrors();
@@ -420,13 +420,13 @@ namespace Njord
             var uid = zdo.m_uid;
             
             // Remove from map
-            ControlMap.Remove(uid);
+            ControlMap.Remove(uid, out long wasController);
             
             // Clean up the wind angle cache immediately
             WindAngleMap.Remove(uid);
             
             long localId = Player.m_localPlayer?.GetPlayerID() ?? 0L;
-            if (localId == CurrentController)
+            if (localId == CurrentController && wasController == localId)
             {
                 if (NjordConfig.Debug_Enable.Value && NjordConfig.Debug_AuthControl.Value)
                     NjordDebug.Debug($"[Tracker] ClearControl: local player lost control of {ship.name} ({uid})");
