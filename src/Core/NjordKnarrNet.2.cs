@@ -164,6 +164,7 @@ namespace Njord.Core
         private void RPC_ShopClaim(long sender, long playerId)
         {
             if (!_nview.IsOwner()) return;
+            if (NjordAuthorityEngine.ResolveControllerPeer(playerId) != sender) return;
             // The collect button spams; one query is answered, not answered per click.
             if (Time.time - _lastClaim < 3f) return;
             _lastClaim = Time.time;
@@ -196,6 +197,7 @@ namespace Njord.Core
         private void RPC_ShopSet(long sender, long playerId, string prices)
         {
             if (!_nview.IsOwner()) return;
+            if (NjordAuthorityEngine.ResolveControllerPeer(playerId) != sender) return;
             if (!NjordKnarrShop.IsBuilder(_ship, playerId)) return;
             // Re-encode before storing, so what another client reads back is already
             // canonical rather than whatever text the sender typed.

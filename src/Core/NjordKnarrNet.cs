@@ -87,6 +87,7 @@ namespace Njord.Core
         private void RPC_ShopSet(long sender, long playerId, string prices)
         {
             if (!_nview.IsOwner()) return;
+            if (NjordAuthorityEngine.ResolveControllerPeer(playerId) != sender) return; // the sender's own player only
             if (!NjordKnarrShop.IsBuilder(_ship, playerId)) return; // only who used the hammer
             _nview.GetZDO().Set("njord_shop", NjordKnarrShop.Encode(NjordKnarrShop.Decode(prices)));
         }
@@ -214,6 +215,7 @@ namespace Njord.Core
         private void RPC_ShopClaim(long sender, long playerId)
         {
             if (!_nview.IsOwner()) return;
+            if (NjordAuthorityEngine.ResolveControllerPeer(playerId) != sender) return; // the sender's own deliveries only
             if (Time.time - _lastClaim < 3f) return; // one walk past the chest is enough
             _lastClaim = Time.time;
 

@@ -201,6 +201,33 @@ namespace Njord.Tests
             }
         }
 
+        [Fact]
+        public void A_player_naming_her_builder_or_another_buyer_sets_no_prices_and_claims_nothing()
+        {
+            long myId = Me.GetPlayerID();
+            string myName = Me.GetPlayerName();
+            Ship ship = SpawnKnarr(-240f);
+            Container chest = ship.GetComponentInChildren<Container>();
+            NjordKnarrNet net = NjordKnarrNet.Of(ship);
+            try
+            {
+                chest.GetInventory().AddItem(Item("Resin"), 20);
+                net.RequestSetPrices(myId, Shop(5));
+                Assert.True(NjordKnarrShop.Settle(ship, chest, Deal(2004L, 2, 5, 50)).Ok);
+
+                TestWorld.Run("/player 2005 Ulf", "/give Coins 10");
+                net.RequestSetPrices(myId, Shop(1));
+                ship.GetComponent<ZNetView>().InvokeRPC("Njord_ShopClaim", 2004L);
+                Assert.Equal("1|Resin:1=5", NjordKnarrShop.Zdo(ship).GetString(NjordKnarrShop.KeyPrices, ""));
+                Assert.Equal(0, Me.GetInventory().CountItems("$item_resin"));
+            }
+            finally
+            {
+                Destroy(ship);
+                TestWorld.Run($"/player {myId} {myName}");
+            }
+        }
+
         private static NjordKnarrShop.PriceList Shop(int resin)
         {
             var list = new NjordKnarrShop.PriceList { Open = true };
