@@ -150,7 +150,7 @@ namespace Njord.Core
             NjordKnarrShop.Ack(_ship, playerId, id);
         }
 
-        private float _lastClaim = -10f;
+        private readonly Dictionary<long, float> _lastClaim = new Dictionary<long, float>();
 
         /// <summary>The ship this component works on.</summary>
         public Ship Ship => _ship;
@@ -166,8 +166,8 @@ namespace Njord.Core
             if (!_nview.IsOwner()) return;
             if (NjordAuthorityEngine.ResolveControllerPeer(playerId) != sender) return;
             // The collect button spams; one query is answered, not answered per click.
-            if (Time.time - _lastClaim < 3f) return;
-            _lastClaim = Time.time;
+            if (_lastClaim.TryGetValue(playerId, out float last) && Time.time - last < 3f) return;
+            _lastClaim[playerId] = Time.time;
             foreach (NjordKnarrShop.OwedRow row in NjordKnarrShop.OwedTo(_ship, playerId))
                 _nview.InvokeRPC(sender, "Njord_ShopDealt",
                     PackAnswer(0, new NjordKnarrShop.Answer { Ok = true, Delivery = row }));

@@ -210,14 +210,14 @@ namespace Njord.Core
         public void Claim() =>
             _nview.InvokeRPC("Njord_ShopClaim", NjordKnarrClient.LocalId);
 
-        private float _lastClaim = -10f;
+        private readonly Dictionary<long, float> _lastClaim = new Dictionary<long, float>();
 
         private void RPC_ShopClaim(long sender, long playerId)
         {
             if (!_nview.IsOwner()) return;
             if (NjordAuthorityEngine.ResolveControllerPeer(playerId) != sender) return; // the sender's own deliveries only
-            if (Time.time - _lastClaim < 3f) return; // one walk past the chest is enough
-            _lastClaim = Time.time;
+            if (_lastClaim.TryGetValue(playerId, out float last) && Time.time - last < 3f) return; // one walk past the chest is enough
+            _lastClaim[playerId] = Time.time;
 
             foreach (var row in NjordKnarrShop.OwedTo(_ship, playerId))
                 _nview.InvokeRPC(sender, "Njord_ShopDealt",
