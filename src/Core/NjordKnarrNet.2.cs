@@ -90,6 +90,7 @@ namespace Njord.Core
                     };
             }
             catch { d = null; }
+            if (d != null && NjordAuthorityEngine.ResolveControllerPeer(d.Buyer) != sender) d = null;
 
             NjordKnarrShop.Answer a = NjordKnarrShop.Settle(_ship, _container, d);
             if (a.Ok)
@@ -147,6 +148,7 @@ namespace Njord.Core
         private void RPC_ShopAck(long sender, long playerId, string id)
         {
             if (!_nview.IsOwner()) return;
+            if (NjordAuthorityEngine.ResolveControllerPeer(playerId) != sender) return;
             NjordKnarrShop.Ack(_ship, playerId, id);
         }
 

@@ -130,6 +130,7 @@ namespace Njord.Core
             {
                 d = null;
             }
+            if (d != null && NjordAuthorityEngine.ResolveControllerPeer(d.Buyer) != sender) d = null; // a deal for the sender's own player only
 
             var ans = NjordKnarrShop.Settle(_ship, _container, d);
 
@@ -198,7 +199,7 @@ namespace Njord.Core
 
         private void RPC_ShopAck(long sender, long playerId, string id)
         {
-            if (_nview.IsOwner()) NjordKnarrShop.Ack(_ship, playerId, id);
+            if (_nview.IsOwner() && NjordAuthorityEngine.ResolveControllerPeer(playerId) == sender) NjordKnarrShop.Ack(_ship, playerId, id);
         }
 
         /// <summary>

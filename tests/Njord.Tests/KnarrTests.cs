@@ -202,7 +202,7 @@ namespace Njord.Tests
         }
 
         [Fact]
-        public void A_player_naming_her_builder_or_another_buyer_sets_no_prices_and_claims_nothing()
+        public void A_player_naming_her_builder_or_another_buyer_changes_neither_her_prices_nor_their_deliveries()
         {
             long myId = Me.GetPlayerID();
             string myName = Me.GetPlayerName();
@@ -213,13 +213,16 @@ namespace Njord.Tests
             {
                 chest.GetInventory().AddItem(Item("Resin"), 20);
                 net.RequestSetPrices(myId, Shop(5));
-                Assert.True(NjordKnarrShop.Settle(ship, chest, Deal(2004L, 2, 5, 50)).Ok);
+                var owed = NjordKnarrShop.Settle(ship, chest, Deal(2004L, 2, 5, 50));
 
                 TestWorld.Run("/player 2005 Ulf", "/give Coins 10");
                 net.RequestSetPrices(myId, Shop(1));
+                net.RequestDeal(Deal(2004L, 1, 5, 10));
                 ship.GetComponent<ZNetView>().InvokeRPC("Njord_ShopClaim", 2004L);
+                ship.GetComponent<ZNetView>().InvokeRPC("Njord_ShopAck", 2004L, owed.Delivery.Id);
                 Assert.Equal("1|Resin:1=5", NjordKnarrShop.Zdo(ship).GetString(NjordKnarrShop.KeyPrices, ""));
                 Assert.Equal(0, Me.GetInventory().CountItems("$item_resin"));
+                Assert.Equal(owed.Delivery.Id, NjordKnarrShop.OwedTo(ship, 2004L).Single().Id);
             }
             finally
             {
