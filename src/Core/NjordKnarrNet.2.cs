@@ -90,6 +90,7 @@ namespace Njord.Core
                     };
             }
             catch { d = null; }
+            if (d != null && NjordAuthorityEngine.ResolveControllerPeer(d.Buyer) != sender) d = null;
 
             NjordKnarrShop.Answer a = NjordKnarrShop.Settle(_ship, _container, d);
             if (a.Ok)
@@ -147,10 +148,11 @@ namespace Njord.Core
         private void RPC_ShopAck(long sender, long playerId, string id)
         {
             if (!_nview.IsOwner()) return;
+            if (NjordAuthorityEngine.ResolveControllerPeer(playerId) != sender) return;
             NjordKnarrShop.Ack(_ship, playerId, id);
         }
 
-        private float _lastClaim = -10f;
+        private readonly Dictionary<long, float> _lastClaim = new Dictionary<long, float>();
 
         /// <summary>The ship this component works on.</summary>
         public Ship Ship => _ship;
@@ -164,9 +166,10 @@ namespace Njord.Core
         private void RPC_ShopClaim(long sender, long playerId)
         {
             if (!_nview.IsOwner()) return;
+            if (NjordAuthorityEngine.ResolveControllerPeer(playerId) != sender) return;
             // The collect button spams; one query is answered, not answered per click.
-            if (Time.time - _lastClaim < 3f) return;
-            _lastClaim = Time.time;
+            if (_lastClaim.TryGetValue(playerId, out float last) && Time.time - last < 3f) return;
+            _lastClaim[playerId] = Time.time;
             foreach (NjordKnarrShop.OwedRow row in NjordKnarrShop.OwedTo(_ship, playerId))
                 _nview.InvokeRPC(sender, "Njord_ShopDealt",
                     PackAnswer(0, new NjordKnarrShop.Answer { Ok = true, Delivery = row }));
@@ -196,6 +199,7 @@ namespace Njord.Core
         private void RPC_ShopSet(long sender, long playerId, string prices)
         {
             if (!_nview.IsOwner()) return;
+            if (NjordAuthorityEngine.ResolveControllerPeer(playerId) != sender) return;
             if (!NjordKnarrShop.IsBuilder(_ship, playerId)) return;
             // Re-encode before storing, so what another client reads back is already
             // canonical rather than whatever text the sender typed.

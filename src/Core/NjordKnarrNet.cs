@@ -87,6 +87,7 @@ namespace Njord.Core
         private void RPC_ShopSet(long sender, long playerId, string prices)
         {
             if (!_nview.IsOwner()) return;
+            if (NjordAuthorityEngine.ResolveControllerPeer(playerId) != sender) return; // the sender's own player only
             if (!NjordKnarrShop.IsBuilder(_ship, playerId)) return; // only who used the hammer
             _nview.GetZDO().Set("njord_shop", NjordKnarrShop.Encode(NjordKnarrShop.Decode(prices)));
         }
@@ -129,6 +130,7 @@ namespace Njord.Core
             {
                 d = null;
             }
+            if (d != null && NjordAuthorityEngine.ResolveControllerPeer(d.Buyer) != sender) d = null; // a deal for the sender's own player only
 
             var ans = NjordKnarrShop.Settle(_ship, _container, d);
 
@@ -197,7 +199,7 @@ namespace Njord.Core
 
         private void RPC_ShopAck(long sender, long playerId, string id)
         {
-            if (_nview.IsOwner()) NjordKnarrShop.Ack(_ship, playerId, id);
+            if (_nview.IsOwner() && NjordAuthorityEngine.ResolveControllerPeer(playerId) == sender) NjordKnarrShop.Ack(_ship, playerId, id);
         }
 
         /// <summary>
@@ -209,13 +211,14 @@ namespace Njord.Core
         public void Claim() =>
             _nview.InvokeRPC("Njord_ShopClaim", NjordKnarrClient.LocalId);
 
-        private float _lastClaim = -10f;
+        private readonly Dictionary<long, float> _lastClaim = new Dictionary<long, float>();
 
         private void RPC_ShopClaim(long sender, long playerId)
         {
             if (!_nview.IsOwner()) return;
-            if (Time.time - _lastClaim < 3f) return; // one walk past the chest is enough
-            _lastClaim = Time.time;
+            if (NjordAuthorityEngine.ResolveControllerPeer(playerId) != sender) return; // the sender's own deliveries only
+            if (_lastClaim.TryGetValue(playerId, out float last) && Time.time - last < 3f) return; // one walk past the chest is enough
+            _lastClaim[playerId] = Time.time;
 
             foreach (var row in NjordKnarrShop.OwedTo(_ship, playerId))
                 _nview.InvokeRPC(sender, "Njord_ShopDealt",
