@@ -291,7 +291,7 @@ namespace Njord.Patches
                     // tick.
                     currentAngle = Mathf.MoveTowardsAngle(prevAngle, targetAngle, cfg.Wind_BlendRate * fixedDeltaTime);
                     Njord_ShipControlTracker.SetShipWindAngle(windShip, currentAngle);
-                    Njord_Telemetry.WindUIBlend = currentAngle;
+                    if (isControlling) Njord_Telemetry.WindUIBlend = currentAngle; // the HUD shows the steered ship's
 
                     float absAngle = Mathf.Abs(currentAngle);
                     // Throttle examples: 0° gives 1, 45° gives 0.875, 90° gives 0.75, 110° gives

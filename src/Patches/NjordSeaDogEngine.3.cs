@@ -304,7 +304,7 @@ namespace Njord.Patches
                     Njord_ShipControlTracker.SetShipWindAngle(shipForWind, currentAngle);
 
                     // Exported for the HUD.
-                    Njord.Core.Njord_Telemetry.WindUIBlend = currentAngle;
+                    if (iCtrl) Njord.Core.Njord_Telemetry.WindUIBlend = currentAngle; // the HUD shows the steered ship's
 
                     // Thrust multiplier from the blended angle:
                     //   abs <= 90      : Lerp 1 -> 0.75 across 0..90

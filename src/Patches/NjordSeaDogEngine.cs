@@ -376,7 +376,7 @@ namespace Njord.Patches
                     // 4. Smoothly interpolate angle using ship wind blend rate
                     clampedAngle = Mathf.MoveTowardsAngle(nativeWindAngle, nativeTargetAngle, runtimeCfg.Wind_BlendRate * fixedDeltaTime);
                     Njord_ShipControlTracker.SetShipWindAngle(maths, clampedAngle);
-                    Njord.Core.Njord_Telemetry.WindUIBlend = clampedAngle;
+                    if (iAmController) Njord.Core.Njord_Telemetry.WindUIBlend = clampedAngle; // the HUD shows the steered ship's
 
                     // 5. Segmented throttle: 1 to 0.75 up to 90°, 0.75 to 0 up to 130°, 0 beyond.
                     float absAngle = Mathf.Abs(clampedAngle);
