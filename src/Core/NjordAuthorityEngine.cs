@@ -481,7 +481,7 @@ namespace Njord.Core
         /// Only the server's word is acted on: on the host its own broadcasts arrive with
         /// its own session id, on a client only from the server peer.
         /// </summary>
-        private static bool FromServer(long sender)
+        internal static bool FromServer(long sender)
         {
             if (IsServer()) return sender == ZDOMan.GetSessionID();
             ZNetPeer peer = ZNet.instance != null ? ZNet.instance.GetServerPeer() : null;

@@ -114,9 +114,8 @@ namespace Njord.Core
 
         private static void RPC_Grant(long sender, ZPackage pkg)
         {
-            // Only the server grants: on the host its own session id, on a client the server peer's.
-            if (ZNet.instance == null
-                || (ZNet.instance.IsServer() ? sender != ZDOMan.GetSessionID() : ZNet.instance.GetServerPeer()?.m_uid != sender))
+            // Only the server grants.
+            if (!NjordAuthorityEngine.FromServer(sender))
                 return;
             RequestPending = false;
             if (pkg == null)
