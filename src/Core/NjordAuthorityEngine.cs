@@ -413,7 +413,7 @@ namespace Njord.Core
         private static void RPC_AuthorityUpdate(long sender, ZDOID shipID, long controllerID)
         {
             NjordDebug.Auth($"[Authority] RPC_AuthorityUpdate received: sender={sender} shipZDO={shipID} controllerID={controllerID} legacyFallback={UseLegacyFallback}");
-            if (UseLegacyFallback || !FromServer(sender)) return;
+            if (UseLegacyFallback || !NjordCapsize.FromServer(sender)) return;
 
             // Resolve the live Ship on this machine through the ZDOID and the
             // ZNetScene instance map.
@@ -451,7 +451,7 @@ namespace Njord.Core
         /// </summary>
         private static void RPC_AuthoritySyncAll(long sender, ZPackage pkg)
         {
-            if (UseLegacyFallback || !FromServer(sender)) return;
+            if (UseLegacyFallback || !NjordCapsize.FromServer(sender)) return;
 
             int count = pkg.ReadInt();
             long localID = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
@@ -475,17 +475,6 @@ namespace Njord.Core
         private static bool IsServer()
         {
             return ZNet.instance != null && ZNet.instance.IsServer();
-        }
-
-        /// <summary>
-        /// Only the server's word is acted on: on the host its own broadcasts arrive with
-        /// its own session id, on a client only from the server peer.
-        /// </summary>
-        internal static bool FromServer(long sender)
-        {
-            if (IsServer()) return sender == ZDOMan.GetSessionID();
-            ZNetPeer peer = ZNet.instance != null ? ZNet.instance.GetServerPeer() : null;
-            return peer != null && sender == peer.m_uid;
         }
 
         /// <summary>

@@ -414,7 +414,7 @@ namespace Njord.Core
         }
 
         // Only the server's word is acted on.
-        private static bool FromServer(long sender)
+        internal static bool FromServer(long sender)
         {
             if (ZNet.instance == null)
             {

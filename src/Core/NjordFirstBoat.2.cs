@@ -115,7 +115,7 @@ namespace Njord.Core
         private static void RPC_Grant(long sender, ZPackage pkg)
         {
             // Only the server grants.
-            if (!NjordAuthorityEngine.FromServer(sender))
+            if (!NjordCapsize.FromServer(sender))
                 return;
             RequestPending = false;
             if (pkg == null)

@@ -88,7 +88,7 @@ namespace Njord.Core
         private static void RPC_Grant(long sender, ZPackage pkg)
         {
             // Only the server grants.
-            if (!NjordAuthorityEngine.FromServer(sender)) return;
+            if (!NjordCapsize.FromServer(sender)) return;
             RequestPending = false;
             if (pkg == null) return;
 
