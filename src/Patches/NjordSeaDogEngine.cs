@@ -285,18 +285,18 @@ namespace Njord.Patches
             float throttle = 1f;
             float clampedAngle = 0f;
             float originalWindFactor = 1f;
-            var maths = __instance as Ship;
+            var windShip = __instance as Ship;
             var runtimeCfg = NjordRuntimeConfig.Instance;
-            if (maths != null)
+            if (windShip != null)
             {
                 // The stored per-ship blended angle from the last tick is the starting point for
                 // this tick's blend.
-                float nativeWindAngle = Njord_ShipControlTracker.GetShipWindAngle(maths);
+                float prevAngle = Njord_ShipControlTracker.GetShipWindAngle(windShip);
 
                 if (runtimeCfg.Wind_SystemEnable)
                 {
                     // 1. Continuous natural angle read from vanilla 360-degree yaw (-180 to 180).
-                    nativeAngle = Mathf.DeltaAngle(0f, maths.GetWindAngle());
+                    nativeAngle = Mathf.DeltaAngle(0f, windShip.GetWindAngle());
                     nativeTargetAngle = nativeAngle;
 
                     if (runtimeCfg.Wind_AlwaysFull)
@@ -309,23 +309,23 @@ namespace Njord.Patches
                     {
                         // 2. Track dead zone (130 to 180 or -130 to -180) for grace period.
                         bool isCurrentlyInDeadZone = Mathf.Abs(nativeAngle) > 130f;
-                        bool wasInDeadZone = Njord_ShipControlTracker.GetShipWasInDeadZone(maths, isCurrentlyInDeadZone);
+                        bool wasInDeadZone = Njord_ShipControlTracker.GetShipWasInDeadZone(windShip, isCurrentlyInDeadZone);
 
-                        float graceTimer = Njord_ShipControlTracker.GetShipGraceTimer(maths);
+                        float graceTimer = Njord_ShipControlTracker.GetShipGraceTimer(windShip);
                         // Crossing the 130° line in either direction restarts the grace timer;
                         // staying on one side adds dt each tick.
                         if (isCurrentlyInDeadZone != wasInDeadZone)
                         {
                             // Just entered or exited dead zone, reset grace timer.
                             graceTimer = 0f;
-                            Njord_ShipControlTracker.SetShipWasInDeadZone(maths, isCurrentlyInDeadZone);
+                            Njord_ShipControlTracker.SetShipWasInDeadZone(windShip, isCurrentlyInDeadZone);
                         }
                         else
                         {
                             // Still in same zone, increment timer.
                             graceTimer += fixedDeltaTime;
                         }
-                        Njord_ShipControlTracker.SetShipGraceTimer(maths, graceTimer);
+                        Njord_ShipControlTracker.SetShipGraceTimer(windShip, graceTimer);
 
                         // 3. Determine target angle.
                         float targetIdealAngle = nativeAngle;
@@ -374,8 +374,8 @@ namespace Njord.Patches
                     }
 
                     // 4. Smoothly interpolate angle using ship wind blend rate
-                    clampedAngle = Mathf.MoveTowardsAngle(nativeWindAngle, nativeTargetAngle, runtimeCfg.Wind_BlendRate * fixedDeltaTime);
-                    Njord_ShipControlTracker.SetShipWindAngle(maths, clampedAngle);
+                    clampedAngle = Mathf.MoveTowardsAngle(prevAngle, nativeTargetAngle, runtimeCfg.Wind_BlendRate * fixedDeltaTime);
+                    Njord_ShipControlTracker.SetShipWindAngle(windShip, clampedAngle);
                     if (iAmController) Njord.Core.Njord_Telemetry.WindUIBlend = clampedAngle; // the HUD shows the steered ship's
 
                     // 5. Segmented throttle: 1 to 0.75 up to 90°, 0.75 to 0 up to 130°, 0 beyond.
@@ -400,7 +400,7 @@ namespace Njord.Patches
                 else
                 {
                     // Fallback to vanilla factor
-                    originalWindFactor = maths.GetWindAngleFactor();
+                    originalWindFactor = windShip.GetWindAngleFactor();
                 }
             }
 
@@ -484,15 +484,15 @@ namespace Njord.Patches
             reverseForce = Mathf.Clamp(reverseForce, 0f, 2000f);
             
             // Physics/wind debug log, at most once a second per ship.
-            if (maths)
+            if (windShip)
             {
                 var cfg = NjordRuntimeConfig.Instance;
                 if (cfg.Debug_Enable && cfg.Debug_PhysicsWind)
                 {
                     // Time.time per ship limits this to one pair of lines a second for each hull.
-                    if (!_lastDebugLog.TryGetValue(maths, out float lastTime) || Time.time - lastTime > 1f)
+                    if (!_lastDebugLog.TryGetValue(windShip, out float lastTime) || Time.time - lastTime > 1f)
                     {
-                        _lastDebugLog[maths] = Time.time;
+                        _lastDebugLog[windShip] = Time.time;
                         string windState = cfg.Wind_SystemEnable ? "ON " : "OFF";
                         NjordDebug.Info($"[Physics] {prefabName} | mode={speedState} | baseline={baseline:F1} | accel={accelerated:F1} | mult={sailMult:F2} | fwForce={forwardForce:F1}");
                         if (cfg.Wind_SystemEnable)
