@@ -139,11 +139,11 @@ namespace Njord.Patches
 
             // DeltaAngle from 0 folds the ship's wind angle into the range -180 to 180, so 300
             // becomes -60.
-            float deltaToControl = Mathf.DeltaAngle(0f, ship.GetWindAngle());
-            float targetAngle = deltaToControl;
+            float windDelta = Mathf.DeltaAngle(0f, ship.GetWindAngle());
+            float targetAngle = windDelta;
             // Anything more than 130 degrees off either way counts as the dead zone, so 135 and
             // -135 are both in it.
-            bool isDeadZone = Mathf.Abs(deltaToControl) > 130f;
+            bool isDeadZone = Mathf.Abs(windDelta) > 130f;
 
             // AlwaysFull fixes the target at 0. The other modes and the grace timer are never
             // consulted then.
@@ -154,7 +154,7 @@ namespace Njord.Patches
             }
             else
             {
-                float rotationTarget = deltaToControl;
+                float rotationTarget = windDelta;
                 
                 // MODE: DEAD ZONE FIX
                 if (isDeadZone && cfg.Wind_NoDeadZone)
@@ -168,7 +168,7 @@ namespace Njord.Patches
                     float pivotMargin = 115f;
                     if (rudderValue > 0.05f) rotationTarget = -pivotMargin;
                     else if (rudderValue < -0.05f) rotationTarget = pivotMargin;
-                    else rotationTarget = (deltaToControl > 0f ? pivotMargin : -pivotMargin);
+                    else rotationTarget = (windDelta > 0f ? pivotMargin : -pivotMargin);
                 }
                 // MODE: BLEND TO FULL
                 else if (!isDeadZone && cfg.Wind_BlendToFull)
@@ -185,7 +185,7 @@ namespace Njord.Patches
                 // not used yet.
                 if (graceTimer < cfg.Wind_GracePeriodDelay)
                 {
-                    targetAngle = deltaToControl;
+                    targetAngle = windDelta;
                 }
                 else
                 {
