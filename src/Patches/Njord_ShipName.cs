@@ -44,7 +44,7 @@ namespace Njord.Patches
             if (player.GetStandingOnShip() != ship || !InUseDistance(__instance, player)) return true;
 
             // The name is limited to 24 characters by the input dialog.
-            TextInput.instance.RequestText(new NjordShipNameReceiver(ship), "$hud_rename", 24);
+            TextInput.instance.RequestText(new NjordShipNameReceiver(ship), "$hud_rename", NjordShipName.MaxLength);
             if (NjordConfig.Debug_Enable.Value)
                 NjordDebug.Debug("[ShipName] Christening dialog opened for " + ship.name + ".");
 
