@@ -158,10 +158,10 @@ namespace Njord.HUD
         {
             // The rectangle is local to the window, because GUI.Window draws its contents relative
             // to the window's top-left corner.
-            Rect portrait = new Rect(0f, 0f, _rect.width, _rect.height);
-            SharedUI.GiltFrameTheme.DrawWindow(portrait, _title);
+            Rect frame = new Rect(0f, 0f, _rect.width, _rect.height);
+            SharedUI.GiltFrameTheme.DrawWindow(frame, _title);
 
-            GUILayout.BeginArea(SharedUI.GiltFrameTheme.Body(portrait));
+            GUILayout.BeginArea(SharedUI.GiltFrameTheme.Body(frame));
             GUILayout.BeginVertical();
 
             string closeLabel = NjordText.L("njord_ui_close");
@@ -197,14 +197,14 @@ namespace Njord.HUD
             GUILayout.EndArea();
 
             // Footer hint line.
-            GUI.Label(SharedUI.GiltFrameTheme.FooterLine(portrait), NjordText.L("njord_ui_footer"), SharedUI.GiltFrameTheme.Footer);
+            GUI.Label(SharedUI.GiltFrameTheme.FooterLine(frame), NjordText.L("njord_ui_footer"), SharedUI.GiltFrameTheme.Footer);
 
             // Drawn after all the controls, so the tooltip appears on top of them.
-            DrawFloatingTooltip(portrait);
+            DrawFloatingTooltip(frame);
 
             // Registered last, so the controls above get their clicks before a drag can start on
             // the same spot.
-            GUI.DragWindow(new Rect(0f, 0f, portrait.width, portrait.height));
+            GUI.DragWindow(new Rect(0f, 0f, frame.width, frame.height));
         }
 
         private void FitToScreen()
