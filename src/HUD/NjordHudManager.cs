@@ -143,11 +143,11 @@ public static class NjordHudManager
 
         // The bar sits 2 px under the HP label's rect. GUI.Box is not a layout call, so Space(22)
         // reserves the vertical room the bar occupies.
-        Rect barRect  = GUILayoutUtility.GetLastRect();
+        Rect labelRect = GUILayoutUtility.GetLastRect();
         // A 340 px bar starting at x = 10 leaves 10 px of margin on each side of the 360 px panel.
         float hpBarWidth  = 340f;
         float hpBarHeight = 10f;
-        Rect barBg    = new Rect(10f, barRect.yMax + 2f, hpBarWidth, hpBarHeight);
+        Rect barBg    = new Rect(10f, labelRect.yMax + 2f, hpBarWidth, hpBarHeight);
         Rect barFill  = new Rect(barBg.x, barBg.y, barBg.width * hpPct, barBg.height);
 
         GUI.Box(barBg,   GUIContent.none, _hpBgStyle);
@@ -157,14 +157,14 @@ public static class NjordHudManager
         // ---- Steering ----
         GUILayout.Label(Section("njord_hud_sec_steering"), _sectionStyle);
 
-        string rudder    = Njord_Telemetry.RudderError ? "—" : Njord_Telemetry.RudderVanilla.ToString("F2");
-        string control   = Njord_Telemetry.RudderError ? "—" : Njord_Telemetry.RudderNjord.ToString("F2");
+        string vanillaRudder = Njord_Telemetry.RudderError ? "—" : Njord_Telemetry.RudderVanilla.ToString("F2");
+        string njordRudder   = Njord_Telemetry.RudderError ? "—" : Njord_Telemetry.RudderNjord.ToString("F2");
 
         GUILayout.BeginHorizontal();
         // A fixed first-column width keeps the second column aligned across the steering and speed
         // rows.
-        GUILayout.Label(NjordText.L("njord_hud_rudder_vanilla", rudder), _labelStyle, GUILayout.Width(COL_WIDTH));
-        GUILayout.Label(NjordText.L("njord_hud_rudder_njord", control), _labelStyle);
+        GUILayout.Label(NjordText.L("njord_hud_rudder_vanilla", vanillaRudder), _labelStyle, GUILayout.Width(COL_WIDTH));
+        GUILayout.Label(NjordText.L("njord_hud_rudder_njord", njordRudder), _labelStyle);
         GUILayout.EndHorizontal();
 
         GUILayout.BeginHorizontal();
