@@ -167,11 +167,11 @@ namespace Njord.HUD
             {
                 // The action is taken and the field cleared before it is invoked, so it runs once
                 // even if it throws or queues another action.
-                Action a = _pending;
+                Action action = _pending;
                 _pending = null;
                 // Errors are logged and swallowed so that a failed purchase doesn't break the GUI
                 // loop.
-                try { a(); }
+                try { action(); }
                 catch (Exception e) { NjordDebug.Warn("[Shipwright] " + e.Message); }
             }
         }
