@@ -176,10 +176,10 @@ namespace Njord.HUD
                 // never shown to buyers.
                 if (inHold <= 0) continue;
                 any = true;
-                var amber = _amber.TryGetValue(p.Key, out var a);
+                var amber = _amber.TryGetValue(p.Key, out var amberPrice);
                 // After a price_changed answer, the row shows and offers the seller's new price in
                 // amber until a buy succeeds.
-                var unit = amber ? a : p.Value;
+                var unit = amber ? amberPrice : p.Value;
                 GUILayout.BeginHorizontal();
                 GUILayout.Label($"{DisplayName(p.Key)}  x{inHold}", GiltFrameTheme.Value, GUILayout.Width(250));
                 var prev = GUI.color;
