@@ -97,15 +97,15 @@ namespace Njord.Core
             if (UseLegacyFallback || ship == null) return;
             if (!IsServer()) return; // client must use Client_RequestControl
 
-            if (TryGetShipZdoID(ship, out ZDOID dedicatedShipID))
+            if (TryGetShipZdoID(ship, out ZDOID shipID))
             {
-                ServerAuthorityMap[dedicatedShipID]  = playerID;
-                ServerControllerPeer[dedicatedShipID] = ZDOMan.GetSessionID();
-                BroadcastAuthorityUpdate(dedicatedShipID, playerID);
+                ServerAuthorityMap[shipID]  = playerID;
+                ServerControllerPeer[shipID] = ZDOMan.GetSessionID();
+                BroadcastAuthorityUpdate(shipID, playerID);
 
                 // Take the hull's ZDO ownership for this machine unless a live client
                 // peer is already simulating it.
-                AssignHullIfUnclaimed(dedicatedShipID, ZDOMan.GetSessionID());
+                AssignHullIfUnclaimed(shipID, ZDOMan.GetSessionID());
             }
         }
 
@@ -116,11 +116,11 @@ namespace Njord.Core
             if (!IsServer()) return;
 
             // Release the authority map entry only; ZDO ownership is left untouched.
-            if (TryGetShipZdoID(ship, out ZDOID dedicatedShipID))
+            if (TryGetShipZdoID(ship, out ZDOID shipID))
             {
-                ServerAuthorityMap[dedicatedShipID] = 0L;
-                ServerControllerPeer.Remove(dedicatedShipID);
-                BroadcastAuthorityUpdate(dedicatedShipID, 0L);
+                ServerAuthorityMap[shipID] = 0L;
+                ServerControllerPeer.Remove(shipID);
+                BroadcastAuthorityUpdate(shipID, 0L);
             }
         }
 
@@ -168,13 +168,13 @@ namespace Njord.Core
             if (UseLegacyFallback || ship == null) return;
             if (IsServer()) return; // server calls Server_OnHelmClaim directly
 
-            if (!TryGetShipZdoID(ship, out ZDOID dedicatedShipID)) return;
+            if (!TryGetShipZdoID(ship, out ZDOID shipID)) return;
             long playerID = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
             if (playerID == 0L) return;
 
-            NjordDebug.Auth($"[Authority] Client_RequestControl: sending for player={playerID} shipZDO={dedicatedShipID}");
+            NjordDebug.Auth($"[Authority] Client_RequestControl: sending for player={playerID} shipZDO={shipID}");
             if (ZRoutedRpc.instance != null)
-                ZRoutedRpc.instance.InvokeRoutedRPC("Njord_RequestControl", dedicatedShipID, playerID);
+                ZRoutedRpc.instance.InvokeRoutedRPC("Njord_RequestControl", shipID, playerID);
         }
 
         /// <summary>
@@ -185,12 +185,12 @@ namespace Njord.Core
             if (UseLegacyFallback || ship == null) return;
             if (IsServer()) return;
 
-            if (!TryGetShipZdoID(ship, out ZDOID dedicatedShipID)) return;
+            if (!TryGetShipZdoID(ship, out ZDOID shipID)) return;
             long playerID = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
             if (playerID == 0L) return;
 
             if (ZRoutedRpc.instance != null)
-                ZRoutedRpc.instance.InvokeRoutedRPC("Njord_ReleaseControl", dedicatedShipID, playerID);
+                ZRoutedRpc.instance.InvokeRoutedRPC("Njord_ReleaseControl", shipID, playerID);
         }
 
         /// <summary>
@@ -202,10 +202,10 @@ namespace Njord.Core
             if (UseLegacyFallback || ship == null) return;
             if (IsServer()) return; // server's map is already authoritative locally
 
-            if (!TryGetShipZdoID(ship, out ZDOID dedicatedShipID)) return;
+            if (!TryGetShipZdoID(ship, out ZDOID shipID)) return;
 
             if (ZRoutedRpc.instance != null)
-                ZRoutedRpc.instance.InvokeRoutedRPC("Njord_RequestAuthorityState", dedicatedShipID);
+                ZRoutedRpc.instance.InvokeRoutedRPC("Njord_RequestAuthorityState", shipID);
         }
 
         /// <summary>
@@ -306,10 +306,10 @@ namespace Njord.Core
         {
             if (peerUid == 0L) return;
 
-            ZDO dedicatedZDO = ZDOMan.instance?.GetZDO(shipID);
-            if (dedicatedZDO == null) return;
+            ZDO shipZdo = ZDOMan.instance?.GetZDO(shipID);
+            if (shipZdo == null) return;
 
-            long ownerPeer = dedicatedZDO.GetOwner();
+            long ownerPeer = shipZdo.GetOwner();
             if (ownerPeer == peerUid) return;
 
             bool ownerIsLiveClient =
@@ -324,7 +324,7 @@ namespace Njord.Core
                 return;
             }
 
-            dedicatedZDO.SetOwner(peerUid);
+            shipZdo.SetOwner(peerUid);
             NjordDebug.Auth($"[Authority] ZDO ownership → peer {peerUid} for ship {shipID} (previous owner {ownerPeer} was not a live client).");
         }
 
@@ -417,14 +417,14 @@ namespace Njord.Core
 
             // Resolve the live Ship on this machine through the ZDOID and the
             // ZNetScene instance map.
-            ZDO dedicatedZDO = ZDOMan.instance.GetZDO(shipID);
-            if (dedicatedZDO == null)
+            ZDO shipZdo = ZDOMan.instance.GetZDO(shipID);
+            if (shipZdo == null)
             {
                 NjordDebug.Auth($"[Authority] RPC_AuthorityUpdate: no ZDO found for {shipID} - cannot resolve ship.");
                 return;
             }
 
-            ZNetView shipView = ZNetScene.instance.FindInstance(dedicatedZDO);
+            ZNetView shipView = ZNetScene.instance.FindInstance(shipZdo);
             if (shipView == null)
             {
                 NjordDebug.Auth($"[Authority] RPC_AuthorityUpdate: ZDO {shipID} has no live instance on this machine - nothing to apply.");
