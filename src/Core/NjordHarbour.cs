@@ -402,10 +402,10 @@ namespace Njord.Core
             try
             {
                 if (ZDOMan.instance == null) return false;
-                List<ZDO> ignored = new List<ZDO>();
+                List<ZDO> found = new List<ZDO>();
                 int index = 0;
                 int guard = 0;
-                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(NjordHarbourPrefab.PrefabName, ignored, ref index))
+                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(NjordHarbourPrefab.PrefabName, found, ref index))
                 {
                     if (++guard > 100000)
                     {
@@ -413,7 +413,7 @@ namespace Njord.Core
                         break;
                     }
                 }
-                return ignored.Count > 0;
+                return found.Count > 0;
             }
             catch (Exception ex)
             {
