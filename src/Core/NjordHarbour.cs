@@ -106,7 +106,7 @@ namespace Njord.Core
             // A machine with the spawn loaded can measure the ground, so it may site
             // the Harbourmaster.
             if (NjordRole.CanMeasureGround)
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(NjordHarbourSiter.WatchForSpawn());
+                Plugin.Instance.StartCoroutine(NjordHarbourSiter.WatchForSpawn());
 
             if (!ZNet.instance.IsServer())
                 yield break;
@@ -496,7 +496,7 @@ namespace Njord.Core
 
                 // Watch her for a while and put her back on the floor if she has sunk
                 // below it.
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(Watchdog(go, at));
+                Plugin.Instance.StartCoroutine(Watchdog(go, at));
             }
             catch (Exception ex)
             {
