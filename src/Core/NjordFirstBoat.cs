@@ -530,7 +530,7 @@ namespace Njord.Core
 
 			try
 			{
-				var kept = new System.Collections.Generic.List<string>();
+				var kept = new List<string>();
 				if (File.Exists(LedgerPath))
 				{
 					foreach (string line in File.ReadAllLines(LedgerPath))
