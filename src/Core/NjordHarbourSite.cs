@@ -243,7 +243,7 @@ namespace Njord.Core
             float water = WaterLevel;
             if (zs == null) return stand;
             float best = float.MaxValue;
-            Vector3 @out = stand;
+            Vector3 launch = stand;
             for (int i = 0; i < 16; i++)
             {
                 float bearing = i * (360f / 16f);
@@ -252,9 +252,9 @@ namespace Njord.Core
                 if (!zs.GetGroundHeight(c, out float h)) continue;
                 if (h >= best) continue;
                 best = h;
-                @out = new Vector3(c.x, water, c.z);
+                launch = new Vector3(c.x, water, c.z);
             }
-            return @out;
+            return launch;
         }
 
         public struct Site
