@@ -409,7 +409,7 @@ namespace Njord.Core
             }
             // The stored tier is held to 1..4, so a stored 7 reads as tier 4 and 0 as tier 1.
             return NjordShipTier.StatsFor(
-                Mathf.Clamp(zdo.GetInt("NjordShipTier", 1), 1, 4)).Health;
+                Mathf.Clamp(zdo.GetInt("NjordShipTier", NjordShipTier.MinTier), NjordShipTier.MinTier, NjordShipTier.HardMaxTier)).Health;
         }
     }
 }
