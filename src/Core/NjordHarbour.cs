@@ -106,7 +106,7 @@ namespace Njord.Core
             // A machine with the spawn loaded can measure the ground, so it may site
             // the Harbourmaster.
             if (NjordRole.CanMeasureGround)
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(NjordHarbourSiter.WatchForSpawn());
+                Plugin.Instance.StartCoroutine(NjordHarbourSiter.WatchForSpawn());
 
             if (!ZNet.instance.IsServer())
                 yield break;
@@ -402,10 +402,10 @@ namespace Njord.Core
             try
             {
                 if (ZDOMan.instance == null) return false;
-                List<ZDO> ignored = new List<ZDO>();
+                List<ZDO> found = new List<ZDO>();
                 int index = 0;
                 int guard = 0;
-                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(NjordHarbourPrefab.PrefabName, ignored, ref index))
+                while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(NjordHarbourPrefab.PrefabName, found, ref index))
                 {
                     if (++guard > 100000)
                     {
@@ -413,7 +413,7 @@ namespace Njord.Core
                         break;
                     }
                 }
-                return ignored.Count > 0;
+                return found.Count > 0;
             }
             catch (Exception ex)
             {
@@ -496,7 +496,7 @@ namespace Njord.Core
 
                 // Watch her for a while and put her back on the floor if she has sunk
                 // below it.
-                ((MonoBehaviour)Plugin.Instance).StartCoroutine(Watchdog(go, at));
+                Plugin.Instance.StartCoroutine(Watchdog(go, at));
             }
             catch (Exception ex)
             {
