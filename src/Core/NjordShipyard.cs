@@ -66,8 +66,8 @@ namespace Njord.Core
         public static bool IsHull(string prefab)
         {
             if (string.IsNullOrEmpty(prefab) || ZNetScene.instance == null) return false;
-            GameObject obj = ZNetScene.instance.GetPrefab(prefab);
-            return obj != null && obj.GetComponent<Ship>() != null;
+            GameObject prefabObject = ZNetScene.instance.GetPrefab(prefab);
+            return prefabObject != null && prefabObject.GetComponent<Ship>() != null;
         }
 
         /// <summary>
@@ -253,9 +253,9 @@ namespace Njord.Core
                 int index = targetTier - 2;
                 if (index >= 0 && index < parts.Length
                     && float.TryParse(parts[index].Trim(), System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture, out float configured_)
-                    && configured_ > 0f && !float.IsInfinity(configured_))
-                    return configured_;
+                        System.Globalization.CultureInfo.InvariantCulture, out float multiplier)
+                    && multiplier > 0f && !float.IsInfinity(multiplier))
+                    return multiplier;
             }
             return Mathf.Max(1, targetTier);
         }
