@@ -185,7 +185,7 @@ namespace Njord.Core
                         ZNetView nv = instance.GetComponent<ZNetView>();
                         if (nv != null && nv.IsValid() && nv.IsOwner() && piece.GetCreator() == 0L)
                         {
-                            AccessTools.Field(typeof(Piece), "m_creator").SetValue(piece, (object)buyer.GetPlayerID());
+                            AccessTools.Field(typeof(Piece), "m_creator").SetValue(piece, buyer.GetPlayerID());
                             nv.GetZDO().Set(ZDOVars.s_creator, buyer.GetPlayerID());
                         }
                     }
