@@ -160,7 +160,7 @@ namespace Njord.Core
 
         // ------------------------------------------------------------------ write
 
-        private static int RowBudget => NjordConfig.Altetec_RowBudget == null ? 2600
+        private static int RowBudget => NjordConfig.Altetec_RowBudget == null ? NjordAltetecWriter.DefaultRowBudget
                                       : (int)NjordConfig.Altetec_RowBudget.Value;
 
         /// <summary>
