@@ -196,9 +196,9 @@ namespace Njord.Core
             var rb = knarr.GetComponent<Rigidbody>();
             if (rb != null && NjordConfig.Knarr_Mass != null) rb.mass = NjordConfig.Knarr_Mass.Value;
             // Stronger hull, and a hold with the Knarr's name.
-            var nat = knarr.GetComponent<WearNTear>();
+            var wear = knarr.GetComponent<WearNTear>();
             // Max keeps a tougher donor hull as it is, and raises a weaker one to 1500.
-            if (nat != null) nat.m_health = Mathf.Max(nat.m_health, 1500f);
+            if (wear != null) wear.m_health = Mathf.Max(wear.m_health, 1500f);
             var chest = knarr.GetComponentInChildren<Container>(true);
             if (chest != null) chest.m_name = "$njord_knarr";
 
