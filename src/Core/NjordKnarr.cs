@@ -137,15 +137,15 @@ namespace Njord.Core
         private static GameObject Build(ZNetScene scene)
         {
             var donorShip = scene.GetPrefab(DonorName);
-            var hullShip = scene.GetPrefab(PrefabName);
-            if (hullShip == null || donorShip == null)
+            var deckShip = scene.GetPrefab(PrefabName);
+            if (deckShip == null || donorShip == null)
             {
-                NjordDebug.Warn($"[Knarr] {(hullShip == null ? PrefabName : DonorName)} is not in this world's prefab list; the Knarr cannot be built.");
+                NjordDebug.Warn($"[Knarr] {(deckShip == null ? PrefabName : DonorName)} is not in this world's prefab list; the Knarr cannot be built.");
                 return null;
             }
 
             // Already built against this world's prefabs (a second EnsureRegistered)
-            if (hullShip.GetComponent<NjordKnarrMark>() != null) return hullShip;
+            if (deckShip.GetComponent<NjordKnarrMark>() != null) return deckShip;
 
             // The copy is made inside an inactive holder, so it never wakes up as a live ship.
             _holder = new GameObject("Njord_KnarrHolder");
@@ -159,9 +159,9 @@ namespace Njord.Core
             knarr.AddComponent<NjordKnarrMark>();
             knarr.AddComponent<NjordKnarrNet>();
 
-            var hullDeck = hullShip.transform.Find("ship/visual/Customize");
+            var sourceDeck = deckShip.transform.Find("ship/visual/Customize");
             var knarrHull = knarr.transform.Find("ship/visual");
-            if (hullDeck == null || knarrHull == null)
+            if (sourceDeck == null || knarrHull == null)
             {
                 NjordDebug.Warn("[Knarr] The Trailership's deck (ship/visual/Customize) or the Longship's ship/visual is missing; the Knarr is not built.");
                 UnityEngine.Object.Destroy(knarr);
@@ -174,13 +174,13 @@ namespace Njord.Core
             // children named Customize, and its renderers are already gone when the LOD list is
             // rebuilt.
             if (stale != null) UnityEngine.Object.DestroyImmediate(stale.gameObject);
-            var deck = UnityEngine.Object.Instantiate(hullDeck.gameObject, knarrHull, false);
+            var deck = UnityEngine.Object.Instantiate(sourceDeck.gameObject, knarrHull, false);
             deck.name = "Customize";
             // The deck keeps the same pose relative to the Knarr's root that it had relative to
             // the Trailership's root. Only the offset is carried over, not the Trailership's world
             // position.
-            deck.transform.position = knarr.transform.TransformPoint(hullShip.transform.InverseTransformPoint(hullDeck.position));
-            deck.transform.rotation = knarr.transform.rotation * (Quaternion.Inverse(hullShip.transform.rotation) * hullDeck.rotation);
+            deck.transform.position = knarr.transform.TransformPoint(deckShip.transform.InverseTransformPoint(sourceDeck.position));
+            deck.transform.rotation = knarr.transform.rotation * (Quaternion.Inverse(deckShip.transform.rotation) * sourceDeck.rotation);
             // The hull is brought in a little on each side.
             NarrowHull(knarr, RailInset);
             // The sail's foot is lifted clear of the deck's awnings.
