@@ -163,11 +163,11 @@ namespace Njord
             
             var zdo = nview.GetZDO();
             var uid = zdo.m_uid;
-            if (WasInDeadZoneMap.TryGetValue(uid, out var val)) return val;
+            if (WasInDeadZoneMap.TryGetValue(uid, out var wasInDeadZone)) return wasInDeadZone;
             return defaultValue;
         }
 
-        public static void SetShipWasInDeadZone(Ship ship, bool val)
+        public static void SetShipWasInDeadZone(Ship ship, bool wasInDeadZone)
         {
             if (ship == null) return;
             var nview = ship.GetComponent<ZNetView>();
@@ -175,7 +175,7 @@ namespace Njord
             
             var zdo = nview.GetZDO();
             var uid = zdo.m_uid;
-            WasInDeadZoneMap[uid] = val;
+            WasInDeadZoneMap[uid] = wasInDeadZone;
         }
 
         /// <summary>
@@ -217,9 +217,9 @@ namespace Njord
             // The first read seeds the cache with the ship's live wind angle normalized to [-180,
             // 180], e.g. 270 → -90. Later reads return the cached value until SetShipWindAngle
             // overwrites it or the entry is removed.
-            float initMask = Mathf.DeltaAngle(0f, ship.GetWindAngle());
-            WindAngleMap[uid] = initMask;
-            return initMask;
+            float seededAngle = Mathf.DeltaAngle(0f, ship.GetWindAngle());
+            WindAngleMap[uid] = seededAngle;
+            return seededAngle;
         }
 
         public static void SetShipWindAngle(Ship ship, float angle)
