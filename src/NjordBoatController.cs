@@ -447,7 +447,7 @@ namespace Njord
         public static void UpdateController(long controller, float dt)
         {
             if (NjordConfig.Debug_Enable.Value && NjordConfig.Debug_AuthControl.Value &&
-                Time.time - _lastLookupLogTime >= 2f)
+                Time.time - _lastLookupLogTime >= LOOKUP_LOG_INTERVAL)
             {
                 NjordDebug.Debug($"[AuthoritySync] UpdateController: controller={controller}, dt={dt:F4}");
             }
