@@ -424,9 +424,9 @@ namespace Njord
                 if (enumType == null) return;
                 // The names passed in must match members of OrientationMode exactly, because
                 // Enum.Parse is case-sensitive here.
-                object val = Enum.Parse(enumType, name);
+                object mode = Enum.Parse(enumType, name);
                 var field = t.GetField("_spawnOrientation", BindingFlags.NonPublic | BindingFlags.Static);
-                if (field != null) field.SetValue(null, val);
+                if (field != null) field.SetValue(null, mode);
             }
             catch { }
         }

@@ -635,9 +635,9 @@ namespace Njord
                 if (enumT == null) return;
                 // Enum.Parse here is case-sensitive and throws on an unknown name. The catch below
                 // absorbs that.
-                var val = Enum.Parse(enumT, name);
-                var prop = t.GetField("_spawnOrientation", BindingFlags.Static | BindingFlags.NonPublic);
-                if (prop != null) prop.SetValue(null, val);
+                var mode = Enum.Parse(enumT, name);
+                var field = t.GetField("_spawnOrientation", BindingFlags.Static | BindingFlags.NonPublic);
+                if (field != null) field.SetValue(null, mode);
             }
             catch { }
         }
