@@ -223,13 +223,13 @@ namespace Njord
 
                     // Spawn a strip of 8 runes trailing behind the player.
                     // Rune spacing
-                    float verticalSpacingMeters = 0.6f;
+                    float runeSpacingMeters = 0.6f;
                     // The runes run along pt.forward. The first sits 1 m behind and 0.5 m above
                     // the player, and the eighth sits 1 + 7 × 0.6 = 5.2 m behind.
-                    var topPos = pt.position - pt.forward * 1.0f + Vector3.up * 0.5f;
+                    var firstRunePos = pt.position - pt.forward * 1.0f + Vector3.up * 0.5f;
                     for (int i = 0; i < 8; i++)
                     {
-                        NjordRunePiggyback.SpawnAtWorldPosition(topPos - pt.forward * (i * verticalSpacingMeters), runtimeColor);
+                        NjordRunePiggyback.SpawnAtWorldPosition(firstRunePos - pt.forward * (i * runeSpacingMeters), runtimeColor);
                     }
                     Say("njord.testtrail: spawned a test trail behind you.");
                 }
