@@ -48,34 +48,34 @@ namespace Njord
 
             // 1) Generate rune texture (defaults to 'blend')
             var style = "blend";
-            Texture2D poly;
+            Texture2D texture;
             // Any style name not listed falls through to the blend generator.
             switch (style.ToLowerInvariant())
             {
                 case "soft":
-                    poly = NjordRuneTextureGenerator.GenerateSoftTrail(cfg.VFX_Color);
+                    texture = NjordRuneTextureGenerator.GenerateSoftTrail(cfg.VFX_Color);
                     break;
                 case "rune":
-                    poly = NjordRuneTextureGenerator.GenerateRune(cfg.VFX_Color);
+                    texture = NjordRuneTextureGenerator.GenerateRune(cfg.VFX_Color);
                     break;
                 case "streak":
-                    poly = NjordRuneTextureGenerator.GenerateStreak(cfg.VFX_Color);
+                    texture = NjordRuneTextureGenerator.GenerateStreak(cfg.VFX_Color);
                     break;
                 default:
-                    poly = NjordRuneTextureGenerator.GenerateBlend(cfg.VFX_Color);
+                    texture = NjordRuneTextureGenerator.GenerateBlend(cfg.VFX_Color);
                     break;
             }
 
-            if (poly == null)
+            if (texture == null)
             {
                 NjordDebug.Error("[VFX] Rune texture generation failed.");
                 return;
             }
 
-            _runeTex = poly;
+            _runeTex = texture;
 
             // 2) Obtain or create a material (prefers Sprites/Default)
-            _material = NjordRuneVFX_Helper.GetOrCreateRuneMaterial(poly, cfg.VFX_Color);
+            _material = NjordRuneVFX_Helper.GetOrCreateRuneMaterial(texture, cfg.VFX_Color);
             if (_material == null)
             {
                 NjordDebug.Error("[VFX] Failed to create rune material (no suitable shader).");
