@@ -478,7 +478,7 @@ namespace Njord
             {
                 if (!_active) return;
                 if (_stern == null) { return; }
-                var rc_u = NjordRuntimeConfig.Instance;
+                var runtimeConfig = NjordRuntimeConfig.Instance;
                 float now = Time.time;
                 // Two updates can share the same Time.time. The floor keeps the speed division
                 // finite in that case instead of dividing by zero.
