@@ -191,7 +191,7 @@ namespace Njord.Core
                 var w = new ZPackage();
                 // The field order must match the layout in the class summary; the leading 3 is the
                 // protocol number.
-                w.Write(3);
+                w.Write(NjordAltetecExport.WireVersion);
                 w.Write(p.Prefab);
                 w.Write(improved ? p.Best : 0f);
                 w.Write(improved && p.HasCap);
@@ -205,7 +205,7 @@ namespace Njord.Core
                 w.Write((float)p.DistanceMeters);
                 w.Write((float)p.HelmSeconds);
 
-                ZRoutedRpc.instance.InvokeRoutedRPC("Njord_AltetecSpeedReport", w);
+                ZRoutedRpc.instance.InvokeRoutedRPC(NjordAltetecExport.RpcSpeedReport, w);
             }
             catch (Exception e)
             {

@@ -116,7 +116,7 @@ public static class Njord_Telemetry
         Depth = depth;
         DisableLevel = ship.m_disableLevel;
         ReadinessTimer = readinessTimer;
-        ReadinessMax = 0.35f;
+        ReadinessMax = Njord_ShipControlTracker.READY_DELAY;
 
         // A sample UpdateSpeed has already taken is not taken again, so its rate stands.
         if (SpeedCurrent == _lastSpeed) return;
