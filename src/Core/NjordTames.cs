@@ -520,8 +520,8 @@ namespace Njord.Core
             _picks.Clear();
             foreach (KeyValuePair<ZDOID, Mark> kv in _marks)
             {
-                GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(kv.Key) : null;
-                Character creature = prefab != null ? prefab.GetComponent<Character>() : null;
+                GameObject instance = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(kv.Key) : null;
+                Character creature = instance != null ? instance.GetComponent<Character>() : null;
                 bool onShip = creature != null && NjordTameDeck.ShipUnder(creature) == ship;
                 if (creature != null && onShip != wantOnShip) continue;
                 if (creature == null && wantOnShip) continue;
@@ -563,9 +563,9 @@ namespace Njord.Core
             if (_picks.Count == 0) return;
 
             List<Vector3> spots = DeckSpots(ship, player, _picks);
-            ZPackage list = new ZPackage();
+            ZPackage pkg = new ZPackage();
             int given = 0;
-            ZPackage picks = new ZPackage();
+            ZPackage list = new ZPackage();
             for (int i = 0; i < _picks.Count; i++)
             {
                 if (i >= spots.Count || float.IsNaN(spots[i].x))
@@ -574,19 +574,19 @@ namespace Njord.Core
                     continue;
                 }
                 Quaternion rot = Quaternion.LookRotation(Flat(ship.transform.forward));
-                picks.Write(_picks[i].Id);
-                picks.Write(spots[i]);
-                picks.Write(rot);
+                list.Write(_picks[i].Id);
+                list.Write(spots[i]);
+                list.Write(rot);
                 given++;
             }
             if (given == 0) return;
-            list.Write(WireVersion);
-            list.Write(ModeBoard);
-            list.Write(shipView.GetZDO().m_uid);
-            list.Write(given);
-            list.Write(picks);
+            pkg.Write(WireVersion);
+            pkg.Write(ModeBoard);
+            pkg.Write(shipView.GetZDO().m_uid);
+            pkg.Write(given);
+            pkg.Write(list);
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(RpcMove, list);
+            ZRoutedRpc.instance.InvokeRoutedRPC(RpcMove, pkg);
             NjordDebug.Info(string.Format("[Tames] Asked to bring {0} tame(s) aboard {1}.", given, ship.name));
         }
 
@@ -766,13 +766,13 @@ namespace Njord.Core
             // Samples in the box's local frame every 0.5 m, starting 0.3 inside each side, and
             // casts along −up from 4 m above the top face. For example, a box 3 wide gives x =
             // −1.2, −0.7, −0.2, 0.3 and 0.8; the next step, 1.3, passes the limit of 1.2.
-            Vector3 min = box.center;
+            Vector3 center = box.center;
             Vector3 size = box.size;
-            for (float x = min.x - size.x * 0.5f + 0.3f; x <= min.x + size.x * 0.5f - 0.3f; x += 0.5f)
-                for (float z = min.z - size.z * 0.5f + 0.3f; z <= min.z + size.z * 0.5f - 0.3f; z += 0.5f)
+            for (float x = center.x - size.x * 0.5f + 0.3f; x <= center.x + size.x * 0.5f - 0.3f; x += 0.5f)
+                for (float z = center.z - size.z * 0.5f + 0.3f; z <= center.z + size.z * 0.5f - 0.3f; z += 0.5f)
                 {
                     Vector3 point, normal;
-                    if (!DeckHit(frame.TransformPoint(new Vector3(x, min.y + size.y * 0.5f, z)) + up * 4f,
+                    if (!DeckHit(frame.TransformPoint(new Vector3(x, center.y + size.y * 0.5f, z)) + up * 4f,
                                  -up, ship, out point, out normal)) continue;
                     if (Vector3.Dot(normal, up) < 0.6f) continue; // a strut, not a deck
                     hits.Add(point);
