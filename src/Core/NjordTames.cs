@@ -781,7 +781,7 @@ namespace Njord.Core
             Vector3 me = player.transform.position;
             // Nearest to the player first, so each pick takes the closest point that passes every
             // test.
-            hits.Sort((a, b) => { Vector3 d = a - me; float e = d.sqrMagnitude; return e.CompareTo((b - me).sqrMagnitude); });
+            hits.Sort((a, b) => (a - me).sqrMagnitude.CompareTo((b - me).sqrMagnitude));
 
             const float nearPlayer = 0.6f;
             StringBuilder trail = new StringBuilder();
