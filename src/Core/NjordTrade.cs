@@ -339,23 +339,23 @@ public static class NjordTrade
             var hold = ship.GetComponentInChildren<Container>()?.GetInventory();
             if (hold == null) continue;
 
-            var n = 0;
-            var c = 0;
+            var count = 0;
+            var value = 0;
             foreach (var item in hold.GetAllItems())
             {
                 if (!IsGoods(item)) continue;
-                n++;
+                count++;
                 // Each crate is priced at the trader's position, the same way SellFromHold pays.
-                c += PriceFor(item, traderAt);
+                value += PriceFor(item, traderAt);
             }
             // A knarr without goods never becomes the best, so a farther knarr that has goods can
             // still be returned.
-            if (n == 0) continue;
+            if (count == 0) continue;
 
             best = ship;
             bestDist = dist;
-            crates = n;
-            coins = c;
+            crates = count;
+            coins = value;
         }
         return best;
     }
