@@ -279,11 +279,11 @@ public static class NjordTrade
     public static bool Buy(Player? player, Vector3 boughtAt, int count, out string message)
     {
         message = "";
-        if (player == null || _prefab == null || !Enabled) { message = NjordText.L("njord_trade_none", Array.Empty<object>()); return false; }
+        if (player == null || _prefab == null || !Enabled) { message = NjordText.L("njord_trade_none"); return false; }
 
         // The whole cost is checked against the coins held before any coins are removed.
         var price = GoodsPrice * count;
-        if (Coins(player) < price) { message = NjordText.Count("njord_trade_short", count, new object[] { price, Coins(player) }); return false; }
+        if (Coins(player) < price) { message = NjordText.Count("njord_trade_short", count, price, Coins(player)); return false; }
 
         // Coins are taken once for all crates, and every crate then gets the same origin stamp.
         player.GetInventory().RemoveItem("$item_coins", price);
