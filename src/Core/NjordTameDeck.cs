@@ -154,13 +154,13 @@ public static class NjordTameDeck
     internal static bool HoldStill(BaseAI ai)
     {
         if (!NjordTames.DeckKeeping) return false;
-        var orig = Of(ai);
-        var c = orig.C;
+        var info = Of(ai);
+        var c = info.C;
         if (c == null || c.InNumShipVolumes <= 0) return false;
         // A MonsterAI animal is held only while it follows nobody; without a MonsterAI, only an
         // AnimalAI animal is held.
-        if (!(orig.M != null ? orig.M.GetFollowTarget() == null : orig.Animal)) return false;
-        if (KeptDeck(orig) == null) return false;
+        if (!(info.M != null ? info.M.GetFollowTarget() == null : info.Animal)) return false;
+        if (KeptDeck(info) == null) return false;
 
         ai.StopMoving();
         NjordTames.StayHeld++;
@@ -171,20 +171,20 @@ public static class NjordTameDeck
     internal static bool RefuseGoal(BaseAI ai, Vector3 goal)
     {
         if (!NjordTames.DeckKeeping) return false;
-        var orig = Of(ai);
-        var c = orig.C;
+        var info = Of(ai);
+        var c = info.C;
         if (c == null || c.InNumShipVolumes <= 0) return false;
-        var ship = KeptDeck(orig);
+        var ship = KeptDeck(info);
         if (ship == null) return false;
 
         // The answer for the same goal (within 0.5 m) is reused for half a second.
         var now = Time.time;
         bool over;
-        if (now - orig.LastGoalAt < 0.5f && (goal - orig.LastGoal).sqrMagnitude < 0.25f) over = orig.LastGoalOk;
+        if (now - info.LastGoalAt < 0.5f && (goal - info.LastGoal).sqrMagnitude < 0.25f) over = info.LastGoalOk;
         else
         {
             over = OverDeck(goal, ship);
-            orig.LastGoal = goal; orig.LastGoalAt = now; orig.LastGoalOk = over;
+            info.LastGoal = goal; info.LastGoalAt = now; info.LastGoalOk = over;
         }
         // A goal over the deck passes (false); any other goal stops the animal and counts as a
         // refusal.
