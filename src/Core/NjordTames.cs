@@ -78,9 +78,8 @@ namespace Njord.Core
 
         /// <summary>
         /// AshoreMaxRise is the server's vertical limit between an ashore spot and the requester.
-        /// AboveSea is the margin above sea level that an ashore spot must clear, and it is also
-        /// added to the spacing in FarFromChosen. CapsizedUpY is the least world-y of the ship's up
-        /// vector that the server accepts, and it also lifts the capsule bottom in HasRoom.
+        /// AboveSea is the margin above sea level that an ashore spot must clear. CapsizedUpY is the
+        /// least world-y of the ship's up vector that the server accepts.
         /// </summary>
         const float AshoreMaxRise = 3f;
         const float AboveSea = 0.2f;
@@ -520,8 +519,8 @@ namespace Njord.Core
             _picks.Clear();
             foreach (KeyValuePair<ZDOID, Mark> kv in _marks)
             {
-                GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(kv.Key) : null;
-                Character creature = prefab != null ? prefab.GetComponent<Character>() : null;
+                GameObject instance = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(kv.Key) : null;
+                Character creature = instance != null ? instance.GetComponent<Character>() : null;
                 bool onShip = creature != null && NjordTameDeck.ShipUnder(creature) == ship;
                 if (creature != null && onShip != wantOnShip) continue;
                 if (creature == null && wantOnShip) continue;
@@ -563,9 +562,9 @@ namespace Njord.Core
             if (_picks.Count == 0) return;
 
             List<Vector3> spots = DeckSpots(ship, player, _picks);
-            ZPackage list = new ZPackage();
+            ZPackage pkg = new ZPackage();
             int given = 0;
-            ZPackage picks = new ZPackage();
+            ZPackage list = new ZPackage();
             for (int i = 0; i < _picks.Count; i++)
             {
                 if (i >= spots.Count || float.IsNaN(spots[i].x))
@@ -574,19 +573,19 @@ namespace Njord.Core
                     continue;
                 }
                 Quaternion rot = Quaternion.LookRotation(Flat(ship.transform.forward));
-                picks.Write(_picks[i].Id);
-                picks.Write(spots[i]);
-                picks.Write(rot);
+                list.Write(_picks[i].Id);
+                list.Write(spots[i]);
+                list.Write(rot);
                 given++;
             }
             if (given == 0) return;
-            list.Write(WireVersion);
-            list.Write(ModeBoard);
-            list.Write(shipView.GetZDO().m_uid);
-            list.Write(given);
-            list.Write(picks);
+            pkg.Write(WireVersion);
+            pkg.Write(ModeBoard);
+            pkg.Write(shipView.GetZDO().m_uid);
+            pkg.Write(given);
+            pkg.Write(list);
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(RpcMove, list);
+            ZRoutedRpc.instance.InvokeRoutedRPC(RpcMove, pkg);
             NjordDebug.Info(string.Format("[Tames] Asked to bring {0} tame(s) aboard {1}.", given, ship.name));
         }
 
@@ -708,8 +707,8 @@ namespace Njord.Core
         static bool HasRoom(Vector3 at, Vector3 up, float radius, float height, Character self)
         {
             float r = radius * 0.9f; // a touch of slack where the deck meets the rail
-            Vector3 bottom = at + up * (radius + CapsizedUpY);
-            Vector3 top = at + up * Mathf.Max(radius + CapsizedUpY, height - radius);
+            Vector3 bottom = at + up * (radius + 0.15f);
+            Vector3 top = at + up * Mathf.Max(radius + 0.15f, height - radius);
             int n = Physics.OverlapCapsuleNonAlloc(bottom, top, r, _overlap, _roomMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < n; i++)
             {
@@ -734,7 +733,7 @@ namespace Njord.Core
             for (int i = 0; i < chosen.Count; i++)
             {
                 if (float.IsNaN(chosen[i].x)) continue;
-                float least = Mathf.Max(0.9f, radius + picks[i].Radius + AboveSea);
+                float least = Mathf.Max(0.9f, radius + picks[i].Radius + 0.2f);
                 if ((chosen[i] - at).sqrMagnitude < least * least) return false;
             }
             return true;
@@ -766,13 +765,13 @@ namespace Njord.Core
             // Samples in the box's local frame every 0.5 m, starting 0.3 inside each side, and
             // casts along −up from 4 m above the top face. For example, a box 3 wide gives x =
             // −1.2, −0.7, −0.2, 0.3 and 0.8; the next step, 1.3, passes the limit of 1.2.
-            Vector3 min = box.center;
+            Vector3 center = box.center;
             Vector3 size = box.size;
-            for (float x = min.x - size.x * 0.5f + 0.3f; x <= min.x + size.x * 0.5f - 0.3f; x += 0.5f)
-                for (float z = min.z - size.z * 0.5f + 0.3f; z <= min.z + size.z * 0.5f - 0.3f; z += 0.5f)
+            for (float x = center.x - size.x * 0.5f + 0.3f; x <= center.x + size.x * 0.5f - 0.3f; x += 0.5f)
+                for (float z = center.z - size.z * 0.5f + 0.3f; z <= center.z + size.z * 0.5f - 0.3f; z += 0.5f)
                 {
                     Vector3 point, normal;
-                    if (!DeckHit(frame.TransformPoint(new Vector3(x, min.y + size.y * 0.5f, z)) + up * 4f,
+                    if (!DeckHit(frame.TransformPoint(new Vector3(x, center.y + size.y * 0.5f, z)) + up * 4f,
                                  -up, ship, out point, out normal)) continue;
                     if (Vector3.Dot(normal, up) < 0.6f) continue; // a strut, not a deck
                     hits.Add(point);
@@ -781,7 +780,7 @@ namespace Njord.Core
             Vector3 me = player.transform.position;
             // Nearest to the player first, so each pick takes the closest point that passes every
             // test.
-            hits.Sort((a, b) => { Vector3 d = a - me; float e = d.sqrMagnitude; return e.CompareTo((b - me).sqrMagnitude); });
+            hits.Sort((a, b) => (a - me).sqrMagnitude.CompareTo((b - me).sqrMagnitude));
 
             const float nearPlayer = 0.6f;
             StringBuilder trail = new StringBuilder();

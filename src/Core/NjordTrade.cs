@@ -279,11 +279,11 @@ public static class NjordTrade
     public static bool Buy(Player? player, Vector3 boughtAt, int count, out string message)
     {
         message = "";
-        if (player == null || _prefab == null || !Enabled) { message = NjordText.L("njord_trade_none", Array.Empty<object>()); return false; }
+        if (player == null || _prefab == null || !Enabled) { message = NjordText.L("njord_trade_none"); return false; }
 
         // The whole cost is checked against the coins held before any coins are removed.
         var price = GoodsPrice * count;
-        if (Coins(player) < price) { message = NjordText.Count("njord_trade_short", count, new object[] { price, Coins(player) }); return false; }
+        if (Coins(player) < price) { message = NjordText.Count("njord_trade_short", count, price, Coins(player)); return false; }
 
         // Coins are taken once for all crates, and every crate then gets the same origin stamp.
         player.GetInventory().RemoveItem("$item_coins", price);
@@ -339,23 +339,23 @@ public static class NjordTrade
             var hold = ship.GetComponentInChildren<Container>()?.GetInventory();
             if (hold == null) continue;
 
-            var n = 0;
-            var c = 0;
+            var count = 0;
+            var value = 0;
             foreach (var item in hold.GetAllItems())
             {
                 if (!IsGoods(item)) continue;
-                n++;
+                count++;
                 // Each crate is priced at the trader's position, the same way SellFromHold pays.
-                c += PriceFor(item, traderAt);
+                value += PriceFor(item, traderAt);
             }
             // A knarr without goods never becomes the best, so a farther knarr that has goods can
             // still be returned.
-            if (n == 0) continue;
+            if (count == 0) continue;
 
             best = ship;
             bestDist = dist;
-            crates = n;
-            coins = c;
+            crates = count;
+            coins = value;
         }
         return best;
     }
