@@ -78,8 +78,9 @@ namespace Njord.Core
 
         /// <summary>
         /// AshoreMaxRise is the server's vertical limit between an ashore spot and the requester.
-        /// AboveSea is the margin above sea level that an ashore spot must clear. CapsizedUpY is the
-        /// least world-y of the ship's up vector that the server accepts.
+        /// AboveSea is the margin above sea level that an ashore spot must clear, and it is also
+        /// added to the spacing in FarFromChosen. CapsizedUpY is the least world-y of the ship's up
+        /// vector that the server accepts, and it also lifts the capsule bottom in HasRoom.
         /// </summary>
         const float AshoreMaxRise = 3f;
         const float AboveSea = 0.2f;
@@ -707,8 +708,8 @@ namespace Njord.Core
         static bool HasRoom(Vector3 at, Vector3 up, float radius, float height, Character self)
         {
             float r = radius * 0.9f; // a touch of slack where the deck meets the rail
-            Vector3 bottom = at + up * (radius + 0.15f);
-            Vector3 top = at + up * Mathf.Max(radius + 0.15f, height - radius);
+            Vector3 bottom = at + up * (radius + CapsizedUpY);
+            Vector3 top = at + up * Mathf.Max(radius + CapsizedUpY, height - radius);
             int n = Physics.OverlapCapsuleNonAlloc(bottom, top, r, _overlap, _roomMask, QueryTriggerInteraction.Ignore);
             for (int i = 0; i < n; i++)
             {
@@ -733,7 +734,7 @@ namespace Njord.Core
             for (int i = 0; i < chosen.Count; i++)
             {
                 if (float.IsNaN(chosen[i].x)) continue;
-                float least = Mathf.Max(0.9f, radius + picks[i].Radius + 0.2f);
+                float least = Mathf.Max(0.9f, radius + picks[i].Radius + AboveSea);
                 if ((chosen[i] - at).sqrMagnitude < least * least) return false;
             }
             return true;
